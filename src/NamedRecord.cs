@@ -1,0 +1,8 @@
+internal sealed class NamedRecord : RecordBase
+{
+	private string name;
+
+	public NamedRecord()
+	{
+	}
+}

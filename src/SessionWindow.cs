@@ -1,0 +1,32 @@
+using System;
+using System.Windows;
+
+public sealed class SessionWindow : Window {
+    /// <summary>
+    /// Makes WPF look up a theme style keyed to SessionWindow instead of reusing Window's default
+    /// style.
+    /// </summary>
+    static SessionWindow() {
+        FrameworkElement.DefaultStyleKeyProperty.OverrideMetadata(typeof(SessionWindow), new FrameworkPropertyMetadata(typeof(SessionWindow)));
+    }
+
+    public SessionWindow() { }
+
+    protected override void OnSourceInitialized(EventArgs e) {
+        Clock.nf(string.Empty, Title, this);
+        base.OnSourceInitialized(e);
+    }
+
+    protected override void OnClosed(EventArgs e) {
+        WindowStateRecord record = new WindowStateRecord();
+        record.avo(string.Empty);
+        record.avp(Title);
+        record.avo(this);
+        Clock.ng(record);
+        // Returns focus to the owning window; unowned windows skip this.
+        if (Owner != null) {
+            Owner.Focus();
+        }
+        base.OnClosed(e);
+    }
+}

@@ -12,25 +12,25 @@ internal sealed class DatabaseUpgrader
 {
 	/// <summary>
 	/// Builds a fixed header branch plus one child entry per item, each carrying four values. An
-	/// empty list still yields the fixed nodes. Each yv call returns the child list that the next
+	/// empty list still yields the fixed nodes. Each AddNode call returns the child list that the next
 	/// level is attached to.
 	/// </summary>
-	public static bq BuildSchemaTree(ObservableCollection<gq> list)
+	public static MarkupDocument BuildSchemaTree(ObservableCollection<gq> list)
 	{
-		bq builder = new bq();
-		builder.yw(ResourceStrings.bet(119997288));
-		List<dd> root = builder.yv((List<dd>)null, new dd(ResourceStrings.bet(119997237), (string)null));
-		List<dd> header = builder.yv(root, new dd(ResourceStrings.bet(119997220), (string)null));
-		builder.yv(header, new dd(ResourceStrings.bet(119997649), ResourceStrings.bet(119997663), (string)null));
-		List<dd> parent = builder.yv(root, new dd(ResourceStrings.bet(120004196), (string)null));
+		MarkupDocument builder = new MarkupDocument();
+		builder.SetRootName(ResourceStrings.bet(119997288));
+		List<MarkupNode> root = builder.AddNode((List<MarkupNode>)null, new MarkupNode(ResourceStrings.bet(119997237), (string)null));
+		List<MarkupNode> header = builder.AddNode(root, new MarkupNode(ResourceStrings.bet(119997220), (string)null));
+		builder.AddNode(header, new MarkupNode(ResourceStrings.bet(119997649), ResourceStrings.bet(119997663), (string)null));
+		List<MarkupNode> parent = builder.AddNode(root, new MarkupNode(ResourceStrings.bet(120004196), (string)null));
 
 		foreach (gq item in list)
 		{
-			List<dd> entry = builder.yv(parent, new dd(ResourceStrings.bet(119997637), (string)null));
-			builder.yv(entry, new dd(ResourceStrings.bet(120004205), item.Name, (string)null));
-			builder.yv(entry, new dd(ResourceStrings.bet(120004120), item.Database, (string)null));
-			builder.yv(entry, new dd(ResourceStrings.bet(120004107), item.azl(), (string)null));
-			builder.yv(entry, new dd(ResourceStrings.bet(120004149), item.azk(), (string)null));
+			List<MarkupNode> entry = builder.AddNode(parent, new MarkupNode(ResourceStrings.bet(119997637), (string)null));
+			builder.AddNode(entry, new MarkupNode(ResourceStrings.bet(120004205), item.Name, (string)null));
+			builder.AddNode(entry, new MarkupNode(ResourceStrings.bet(120004120), item.Database, (string)null));
+			builder.AddNode(entry, new MarkupNode(ResourceStrings.bet(120004107), item.azl(), (string)null));
+			builder.AddNode(entry, new MarkupNode(ResourceStrings.bet(120004149), item.azk(), (string)null));
 		}
 		return builder;
 	}
@@ -221,7 +221,7 @@ internal sealed class DatabaseUpgrader
 							}
 							else
 							{
-								MessageDialog.bgw(window, ResourceStrings.bet(119996541), string.Format(ResourceStrings.bet(119999923), tableName), MessageIcon.Error);
+								MessageDialog.Show(window, ResourceStrings.bet(119996541), string.Format(ResourceStrings.bet(119999923), tableName), MessageIcon.Error);
 							}
 							// The first failing table stops the loop, and every later step is
 							// guarded by result.
@@ -328,11 +328,11 @@ internal sealed class DatabaseUpgrader
 							}, true, transaction);
 							if (targetItem.Status)
 							{
-								// When clock.bno gives 0 for the source value, a fixed replacement
+								// When clock.ParseDouble gives 0 for the source value, a fixed replacement
 								// is written instead of that value.
 								result = target.Execute(updateTargetItemQuery, new List<QueryParameter>
 								{
-									CreateParameter(ResourceStrings.bet(120000145), (clock.bno(items.FieldGet(ResourceStrings.bet(120000145))) == 0) ? ResourceStrings.bet(120000131) : items.FieldGet(ResourceStrings.bet(120000145))),
+									CreateParameter(ResourceStrings.bet(120000145), (clock.ParseDouble(items.FieldGet(ResourceStrings.bet(120000145))) == 0) ? ResourceStrings.bet(120000131) : items.FieldGet(ResourceStrings.bet(120000145))),
 									CreateParameter(ResourceStrings.bet(120000231), items.FieldGet(ResourceStrings.bet(120000231)))
 								}, transaction) >= 0;
 							}
@@ -399,13 +399,13 @@ internal sealed class DatabaseUpgrader
 				}
 				else
 				{
-					MessageDialog.bgw(window, ResourceStrings.bet(120000122), string.Format(ResourceStrings.bet(120000111), targetDbName), MessageIcon.Information);
+					MessageDialog.Show(window, ResourceStrings.bet(120000122), string.Format(ResourceStrings.bet(120000111), targetDbName), MessageIcon.Information);
 				}
 				check.FreeQuery();
 			}
 			else
 			{
-				MessageDialog.bgw(window, ResourceStrings.bet(120000451), string.Format(ResourceStrings.bet(120000462), targetDbName), MessageIcon.Error);
+				MessageDialog.Show(window, ResourceStrings.bet(120000451), string.Format(ResourceStrings.bet(120000462), targetDbName), MessageIcon.Error);
 			}
 			// The transaction is null when a connection or the check failed, and then there is
 			// nothing to commit or roll back.
@@ -430,7 +430,7 @@ internal sealed class DatabaseUpgrader
 			{
 				target.Rollback(transaction);
 			}
-			MessageDialog.bgw(window, ResourceStrings.bet(119996541), ex.Message, MessageIcon.Error);
+			MessageDialog.Show(window, ResourceStrings.bet(119996541), ex.Message, MessageIcon.Error);
 			result = false;
 		}
 		return result;
@@ -457,7 +457,7 @@ internal sealed class DatabaseUpgrader
 			result = (table_name == ResourceStrings.bet(119997597) || table_name == ResourceStrings.bet(119997602) || table_name == ResourceStrings.bet(119997623) || table_name == ResourceStrings.bet(119997590) || table_name == ResourceStrings.bet(119997551));
 			if (!result)
 			{
-				MessageDialog.bgw(window, ResourceStrings.bet(119996541), string.Format(ResourceStrings.bet(120000433), sourceQuery.FieldCount, targetQuery.FieldCount, table_name), MessageIcon.Error);
+				MessageDialog.Show(window, ResourceStrings.bet(119996541), string.Format(ResourceStrings.bet(120000433), sourceQuery.FieldCount, targetQuery.FieldCount, table_name), MessageIcon.Error);
 			}
 		}
 
@@ -486,8 +486,8 @@ internal sealed class DatabaseUpgrader
 	private static QueryParameter CreateParameter(string name, string value)
 	{
 		QueryParameter parameter = new QueryParameter();
-		parameter.awb(name);
-		parameter.awc(value);
+		parameter.Name = name;
+		parameter.Value = value;
 		return parameter;
 	}
 }

@@ -24,7 +24,7 @@ public sealed class TreeItem {
 
 	private string category;
 
-	public gx Owner;
+	public Shared.TableDefinition Owner;
 
 	public TextBlock LabelBlock;
 
@@ -33,7 +33,7 @@ public sealed class TreeItem {
 	/// <summary>
 	/// Children stays null until it is assigned.
 	/// </summary>
-	public List<jo> Children;
+	public List<TreeItem> Children;
 
 	public Brush Background;
 

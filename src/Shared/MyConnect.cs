@@ -118,14 +118,14 @@ namespace Shared
                 Clock v = new Clock();
                 // A failed insert here is silently ignored, so a database log entry can be lost
                 // without any trace.
-                MyQuery query = AddQuery("Log", new List<QueryParameter>(), true, transaction);
+                MyQuery query = AddQuery("SELECT * FROM Log WHERE 1 = 0", new List<QueryParameter>(), true, transaction);
                 query.FieldPut("DataHorario", DateTime.Now);
                 query.FieldPut("Hora", v.Finetimef(DateTime.Now));
                 query.FieldPut("TerminalWindows", Environment.MachineName);
                 query.FieldPut("Terminal", (string)Clock.GetSetting("TerminalName"));
                 query.FieldPut("Descrizione", msg);
                 query.FieldPut("DeleteYN", "String");
-                query.Insert("LogID", transaction);
+                query.Insert("Log", transaction);
             }
             catch
             {
@@ -318,7 +318,7 @@ namespace Shared
                 }
                 else if (ProviderName == "sqlite")
                 {
-                    DATABASE = 3;
+                    DATABASE = 4;
                     // LocalOleSettings replaces the "Data Source" keyword in the template, so the
                     // file name still gets the ".db3" suffix.
                     if (LocalOleSettings != string.Empty)

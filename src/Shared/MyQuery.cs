@@ -92,7 +92,7 @@ namespace Shared
             catch (Exception ex)
             {
                 LastError = ex.Message;
-                LogFile.AppendLogEntry(ex.Message + ResourceStrings.Get(120004946) + SqlCommand);
+                LogFile.AppendLogEntry(ex.Message + ResourceStrings.bet(120004946) + SqlCommand);
                 Status = false;
             }
         }
@@ -141,7 +141,7 @@ namespace Shared
             catch (Exception ex)
             {
                 LastError = ex.Message;
-                LogFile.AppendLogEntry(ex.Message + ResourceStrings.Get(120004934) + SqlCommand);
+                LogFile.AppendLogEntry(ex.Message + ResourceStrings.bet(120004934) + SqlCommand);
                 Status = false;
             }
         }
@@ -228,7 +228,7 @@ namespace Shared
             catch (Exception ex)
             {
                 LastError = ex.Message;
-                LogFile.AppendLogEntry(ex.Message + ResourceStrings.Get(120004984) + SqlCommand);
+                LogFile.AppendLogEntry(ex.Message + ResourceStrings.bet(120004984) + SqlCommand);
                 Status = false;
             }
             return result;
@@ -682,7 +682,7 @@ namespace Shared
                         text = text + db.Separator[db.DATABASE] + fieldNames[i] + db.Separator[db.DATABASE] + ", ";
                     }
                 }
-                text = text.Substring(0, text.Length - 1);
+                text = text.Substring(0, text.Length - 2);
                 text += ") VALUES (";
                 for (int j = 0; j < FieldCount; j++)
                 {
@@ -711,7 +711,7 @@ namespace Shared
             catch (Exception ex)
             {
                 LastError = ex.Message;
-                LogFile.AppendLogEntry(ex.Message + ResourceStrings.Get(120005484) + queryString);
+                LogFile.AppendLogEntry(ex.Message + ResourceStrings.bet(120005484) + queryString);
                 Status = false;
             }
             return result;
@@ -767,7 +767,7 @@ namespace Shared
             catch (Exception ex)
             {
                 LastError = ex.Message;
-                LogFile.AppendLogEntry(ex.Message + ResourceStrings.Get(120005854) + text);
+                LogFile.AppendLogEntry(ex.Message + ResourceStrings.bet(120005854) + text);
                 Status = false;
             }
             return result;
@@ -797,7 +797,7 @@ namespace Shared
             catch (Exception ex)
             {
                 LastError = ex.Message;
-                LogFile.AppendLogEntry(ex.Message + ResourceStrings.Get(120005870) + queryString);
+                LogFile.AppendLogEntry(ex.Message + ResourceStrings.bet(120005870) + queryString);
                 Status = false;
             }
             return result;
@@ -826,7 +826,7 @@ namespace Shared
             catch (Exception ex)
             {
                 LastError = ex.Message;
-                LogFile.AppendLogEntry(ex.Message + ResourceStrings.Get(120005789) + SqlCommand);
+                LogFile.AppendLogEntry(ex.Message + ResourceStrings.bet(120005789) + SqlCommand);
                 Status = false;
             }
             return result;
@@ -868,7 +868,7 @@ namespace Shared
                 if (file.Open(FileMode.Create))
                 {
                     string documentStart = "<tr>";
-                    string titleFormat = ResourceStrings.Get(120005949);
+                    string titleFormat = ResourceStrings.bet(120005949);
                     string tableStart = "<table>";
                     string headerEnd = "</tr>";
                     string tableEnd = "</table>";
@@ -969,7 +969,7 @@ namespace Shared
                 // file stays on disk.
                 file?.Close();
                 LastError = ex.Message;
-                LogFile.AppendLogEntry(ex.Message + ResourceStrings.Get(120006646) + FileName);
+                LogFile.AppendLogEntry(ex.Message + ResourceStrings.bet(120006646) + FileName);
             }
             return result;
         }

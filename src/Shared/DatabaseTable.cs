@@ -1,0 +1,7 @@
+namespace Shared
+{
+    public class DatabaseTable
+    {
+        public string Table { get; set; }
+    }
+}

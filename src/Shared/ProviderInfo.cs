@@ -1,0 +1,7 @@
+namespace Shared
+{
+    public class ProviderInfo
+    {
+        public string Name { get; set; }
+    }
+}

@@ -1,0 +1,41 @@
+using System.Collections.ObjectModel;
+using System.IO;
+using Xunit;
+
+public class ProgramTests
+{
+    [Fact]
+    public void BuildsTheSchemaTreeOfADatabaseList()
+    {
+        MarkupDocument tree = DatabaseUpgrader.BuildSchemaTree(new ObservableCollection<gq> { new gq("Main", "shop", "db1", "admin"), new gq("Old", "shop2", "db2", "guest") });
+        Assert.Equal("119997288", tree.GetRootName());
+        var root = Assert.Single(tree.GetRootNodes()).brf();
+        Assert.Equal(2, root.Count);
+        var entries = tree.FindChildrenByName(root, "120004196");
+        Assert.Equal(2, entries.Count);
+        Assert.Equal(new[] { "Old", "shop2", "db2", "guest" }, entries[1].brf().ConvertAll(n => n.adx()));
+    }
+
+    [Fact]
+    public void AppendsToTheProgramLog()
+    {
+        File.Delete("120011399");
+        LogFile.AppendLogEntry("first");
+        LogFile.AppendLogEntry("second");
+        string[] lines = File.ReadAllText("120011399").Split(new[] { "120011438" }, System.StringSplitOptions.RemoveEmptyEntries);
+        Assert.Equal(2, lines.Length);
+        Assert.EndsWith("second", lines[1]);
+    }
+
+    [Fact]
+    public void ComparesLayoutStylesByValue()
+    {
+        var style = new LayoutStyle();
+        Assert.True(style.Equals(new LayoutStyle()));
+        Assert.Equal(new LayoutStyle().GetHashCode(), style.GetHashCode());
+        style.SetMargin(5);
+        Assert.False(LayoutStyle.AreEqual(style, new LayoutStyle()));
+        Assert.True(LayoutStyle.AreEqual(null, null));
+        Assert.False(style.Equals(null));
+    }
+}

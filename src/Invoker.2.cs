@@ -57,12 +57,13 @@ internal sealed partial class Invoker
     }
 
     /// <summary>
-    /// The owner of a dynamic method: the type the running code is declared in, or Invoker where
-    /// there is none or it cannot own one (an interface or an array).
+    /// The owner of a dynamic method: the type the running code is declared in, or, where there
+    /// is none or it cannot own one (an interface, an array or an open generic type) and fallback
+    /// is set, Invoker.
     /// </summary>
-    private Type pf(Type owner, bool skipVisibility)
+    private Type pf(Type owner, bool fallback)
     {
-        if (owner == null || owner.IsInterface || owner.IsArray || (!skipVisibility && !owner.IsPublic))
+        if (fallback && (owner == null || owner.IsInterface || owner.IsArray || owner.ContainsGenericParameters))
         {
             return typeof(Invoker);
         }

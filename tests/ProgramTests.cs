@@ -2,6 +2,9 @@ using System.Collections.ObjectModel;
 using System.IO;
 using Xunit;
 
+// The tests share the program's log file and the test databases.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 public class ProgramTests
 {
     [Fact]

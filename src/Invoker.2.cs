@@ -14,7 +14,6 @@ internal sealed partial class Invoker
 
     private readonly ExecutionState pa;
     private readonly Stack<StackSlot> stack = new Stack<StackSlot>();
-    private int depth;
 
     public Invoker(ExecutionState state)
     {
@@ -72,17 +71,12 @@ internal sealed partial class Invoker
 
     private void pf(ref ReentryGuard guard, MethodBase method, bool isVirtual)
     {
-        depth++;
         guard.entered = true;
     }
 
     private void pf(ref ReentryGuard guard)
     {
-        if (guard.entered)
-        {
-            depth--;
-            guard.entered = false;
-        }
+        guard.entered = false;
     }
 
     private StackSlot pf(ReferenceSlot reference)

@@ -117,6 +117,12 @@ public class DatabaseTests
         Assert.Equal(-1, db.Execute("INSERT INTO Created (ID, Amount) VALUES (1, 3.5)", None, transaction));
         Assert.Equal(-1, db.Execute("INSERT INTO Created (ID, Amount) VALUES (2, 2.5)", None, transaction));
         Assert.False(db.CreateTable(definition, transaction));
+        // A last column whose fragment ends in a bare "," or ")," keeps its text.
+        db.Execute("DROP TABLE IF EXISTS Flags", None, transaction);
+        var flags = new TableDefinition("Flags", new List<TreeItem> { Field("Id", "Number", true), Field("Ok", "Boolean") }, new List<IndexDefinition>());
+        Assert.True(db.CreateTable(flags, transaction), db.LastError);
+        MyQuery flagged = db.AddQuery("SELECT * FROM Flags", None, true);
+        Assert.Equal(new[] { "Id", "Ok" }, Enumerable.Range(0, flagged.FieldCount).Select(flagged.FieldName));
         db.Disconnect();
     }
 

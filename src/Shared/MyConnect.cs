@@ -483,11 +483,10 @@ namespace Shared
                     SQL += SQL2;
                 }
 
-                // Every column fragment ends with a comma, and most end with " ," because their
-                // trailing format slot may be empty. Cutting two characters drops that comma and
-                // the space before it. A String column on SQL Server ends in ")," with no space,
-                // so there the cut also removes the closing parenthesis of its length.
-                SQL = SQL.Substring(0, SQL.Length - 2);
+                // Every column fragment ends with a comma, and many end with " ," because their
+                // trailing format slot may be empty. Only that comma and the spaces before it are
+                // dropped, so fragments ending in ")," or a bare "," keep their text.
+                SQL = SQL.TrimEnd(',').TrimEnd(' ');
                 SQL += ")";
                 // Each definition writes its identifiers with the backtick placeholder, and this
                 // swaps in the quote character of the selected database kind. DATABASE must

@@ -425,11 +425,14 @@ internal sealed class DatabaseUpgrader
 		}
 		catch (Exception ex)
 		{
-			// Any open transaction is undone before the error is shown, and false is returned.
+			// Any open transaction is undone and both connections are closed before the error is
+			// shown, and false is returned.
 			if (transaction != null)
 			{
 				target.Rollback(transaction);
 			}
+			source.Disconnect();
+			target.Disconnect();
 			MessageDialog.Show(window, ResourceStrings.bet(119996541), ex.Message, MessageIcon.Error);
 			result = false;
 		}

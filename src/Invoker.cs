@@ -265,7 +265,7 @@ internal sealed partial class Invoker
                 {
                     // Every stub parameter is loaded in order. For an instance method with two
                     // parameters, this emits Ldarg 0, 1 and 2.
-                    generator.Emit(OpCodes.Ldarg, index);
+                    generator.Emit(OpCodes.Ldarg, (short)index);
                 }
                 ConstructorInfo constructor = method as ConstructorInfo;
                 if (constructor != null)

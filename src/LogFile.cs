@@ -84,7 +84,8 @@ internal sealed class LogFile
 
     public void AppendText(string text)
     {
-        WriteText(text, (int)GetLength(), text.Length);
+        Seek(0L, SeekOrigin.End);
+        WriteText(text, 0, text.Length);
     }
 
     public long Seek(long offset, SeekOrigin origin)
@@ -99,7 +100,7 @@ internal sealed class LogFile
         {
             // UTF-8 is used when SetEncoding was never called or was given null.
             var bytes = encoding != null ? encoding.GetBytes(text) : Encoding.UTF8.GetBytes(text);
-            stream.Write(bytes, offset, bytes.Length);
+            stream.Write(bytes, offset, bytes.Length - offset);
             written = true;
         }
         catch
@@ -130,7 +131,7 @@ internal sealed class LogFile
         buffer = new byte[count];
         try
         {
-            return stream.Read(buffer, offset, buffer.Length);
+            return stream.Read(buffer, offset, buffer.Length - offset);
         }
         catch
         {
@@ -148,7 +149,7 @@ internal sealed class LogFile
         try
         {
             var bytes = new byte[count];
-            read = stream.Read(bytes, offset, count);
+            read = stream.Read(bytes, offset, count - offset);
             text = Encoding.UTF8.GetString(bytes);
         }
         catch
@@ -186,7 +187,9 @@ internal sealed class LogFile
         var bytes = new byte[0];
         try
         {
-            ReadBytes(out bytes, 0, (int)GetLength());
+            Seek(0L, SeekOrigin.Begin);
+            var read = ReadBytes(out bytes, 0, (int)GetLength());
+            Array.Resize(ref bytes, Math.Max(read, 0));
         }
         catch
         {
@@ -199,6 +202,7 @@ internal sealed class LogFile
         var text = string.Empty;
         try
         {
+            Seek(0L, SeekOrigin.Begin);
             ReadText(out text, 0, (int)GetLength());
         }
         catch

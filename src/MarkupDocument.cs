@@ -269,7 +269,7 @@ public sealed class MarkupDocument
 				{
 					if (header != null)
 					{
-						headerText = header.Replace(GetCharset(), ResourceStrings.bet(120006430));
+						headerText = GetCharset() == string.Empty ? header : header.Replace(GetCharset(), ResourceStrings.bet(120006430));
 						text = text + headerText;
 					}
 					tag = string.Format(rootFormat, node.adw(), rootName);
@@ -366,9 +366,9 @@ public sealed class MarkupDocument
 	public bool SaveToFile(string path, bool utf8)
 	{
 		bool saved = false;
+		LogFile file = new LogFile(path, 512);
 		try
 		{
-			LogFile file = new LogFile(path, 512);
 			if (file.Open(System.IO.FileMode.Create))
 			{
 				if (utf8)
@@ -387,6 +387,7 @@ public sealed class MarkupDocument
 		}
 		catch
 		{
+			file.Close();
 		}
 		return saved;
 	}
@@ -421,7 +422,7 @@ public sealed class MarkupDocument
 				{
 					if (header != null)
 					{
-						headerText = header.Replace(GetCharset(), ResourceStrings.bet(120006430));
+						headerText = GetCharset() == string.Empty ? header : header.Replace(GetCharset(), ResourceStrings.bet(120006430));
 						file.WriteText(headerText, 0, headerText.Length);
 					}
 					tag = string.Format(rootFormat, node.adw(), rootName);
@@ -433,7 +434,7 @@ public sealed class MarkupDocument
 					// ahead of the first top-level container.
 					if (depth == 0 && rootName == null && !headerWritten && header != null)
 					{
-						fallbackHeaderText = header.Replace(GetCharset(), ResourceStrings.bet(120006430));
+						fallbackHeaderText = GetCharset() == string.Empty ? header : header.Replace(GetCharset(), ResourceStrings.bet(120006430));
 						file.WriteText(fallbackHeaderText, 0, fallbackHeaderText.Length);
 						headerWritten = true;
 					}
@@ -572,7 +573,7 @@ public sealed class MarkupDocument
 					if (i + 3 < count && data[i] == '<' && data[i + 1] == '!' && data[i + 2] == '-' && data[i + 3] == '-')
 					{
 						end = i + 3;
-						while (end < count - 3)
+						while (end < count - 2)
 						{
 							if (data[end] == '-' && data[end + 1] == '-' && data[end + 2] == '>')
 							{
@@ -580,12 +581,10 @@ public sealed class MarkupDocument
 							}
 							end++;
 						}
-						if (end < count)
-						{
-							// Moves i to the byte just after "-->". That byte is then handled by
-							// the copy step below before i++ runs.
-							i += end + 3 - i;
-						}
+						// Moves i onto the '>' of "-->", or past the end when the comment is not
+						// closed, and i++ steps past it.
+						i = end + 2;
+						continue;
 					}
 					else
 					{
@@ -957,7 +956,7 @@ public sealed class MarkupDocument
 		string result = string.Empty;
 		int i, j;
 		bool replaced;
-		char[] specialChars = new char[] { '&', '<', '>', '\'', '\\', 'c', '\r', '\n', '\t' };
+		char[] specialChars = new char[] { '&', '<', '>', '\'', '\\', '"', '\r', '\n', '\t' };
 		string[] replacements = new string[] { ResourceStrings.bet(120006887), ResourceStrings.bet(120006803), ResourceStrings.bet(120006814), ResourceStrings.bet(120006789), ResourceStrings.bet(120006838), ResourceStrings.bet(120006819), ResourceStrings.bet(120010296), ResourceStrings.bet(120010296), ResourceStrings.bet(120006827) };
 		for (i = 0; i < text.Length; i++)
 		{
@@ -978,13 +977,13 @@ public sealed class MarkupDocument
 		return result;
 	}
 	/// <summary>
-	/// Replacements run in array order over the whole string, so text produced by an earlier
-	/// replacement can be matched by a later one.
+	/// Replacements run in array order over the whole string. The ampersand comes last, so the
+	/// text that it produces is not decoded again.
 	/// </summary>
 	private string UnescapeText(string text)
 	{
-		string[] plain = new string[] { ResourceStrings.bet(120002885), ResourceStrings.bet(120006743), ResourceStrings.bet(120006456), ResourceStrings.bet(120001702), ResourceStrings.bet(120010530) };
-		string[] escaped = new string[] { ResourceStrings.bet(120006887), ResourceStrings.bet(120006803), ResourceStrings.bet(120006814), ResourceStrings.bet(120006789), ResourceStrings.bet(120006838) };
+		string[] plain = new string[] { ResourceStrings.bet(120006743), ResourceStrings.bet(120006456), ResourceStrings.bet(120001702), ResourceStrings.bet(120010530), ResourceStrings.bet(120002885) };
+		string[] escaped = new string[] { ResourceStrings.bet(120006803), ResourceStrings.bet(120006814), ResourceStrings.bet(120006789), ResourceStrings.bet(120006838), ResourceStrings.bet(120006887) };
 		for (int i = 0; i < escaped.Length; i++)
 		{
 			if (text.IndexOf(escaped[i]) >= 0)

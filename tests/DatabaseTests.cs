@@ -82,6 +82,9 @@ public class DatabaseTests
         Assert.False(db.Status);
         Assert.Contains("Microsoft.Jet.OLEDB.4.0", db.LastError);
         Assert.Equal("MyConnect.Login(): " + db.LastError, Assert.Single(System.Windows.MessageBox.Shown));
+        var postgres = new MyConnect("Postgre SQL OLEDB 4.0", "localhost", Path.Combine(Path.GetTempPath(), "old"), "app", "app");
+        Assert.False(postgres.Connect(string.Empty, string.Empty));
+        Assert.Contains("PostgreSQL OLE DB Provider", postgres.LastError);
     }
 
     [Fact]
@@ -233,6 +236,7 @@ public class DatabaseTests
         Assert.False(query.Skip());
         db.Execute("INSERT INTO Filtered (ID, Name) VALUES (4, 'd')", None, new DbTransactionHolder());
         Assert.True(query.Refresh(true));
+        Assert.Contains(query, db.OpenedQuery);
         Assert.True(query.Skip());
         Assert.Equal("d", query.FieldGet("Name"));
         Assert.False(query.SetQueryStringTbl("SELECT * FROM Missing"));

@@ -78,6 +78,23 @@ public class MarkupDocumentTests
     }
 
     [Fact]
+    public void WritesAHeaderThatHasNoCharset()
+    {
+        MarkupDocument document = Sample(out List<MarkupNode> items);
+        document.AddNode(items, new MarkupNode("note", "cc", null));
+        document.ParseHeader("<?head?>");
+        string file = Path.GetTempFileName();
+        Assert.True(document.SaveToFile(file, true));
+        string written = File.ReadAllText(file, Encoding.UTF8);
+        Assert.StartsWith("<?head?>" + NewLine + Indent + Open + NewLine, written);
+        Assert.Contains(Open + "cc" + Close, written);
+        document.SetRootName("r");
+        string text = string.Empty;
+        Assert.True(document.BuildText(ref text));
+        Assert.StartsWith("<?head?>" + NewLine, text);
+    }
+
+    [Fact]
     public void LoadsAFile()
     {
         string file = Path.GetTempFileName();
@@ -89,5 +106,10 @@ public class MarkupDocumentTests
         Assert.Equal(file, document.GetFilePath());
         // The two header prefixes are hidden strings, so with the stand-in no element is taken.
         Assert.Empty(document.GetRootNodes());
+        // A comment that closes at the very end is dropped without a parse error in the log.
+        File.Delete("120011399");
+        File.WriteAllText(file, "<root>a</root>\r\n<!-- end -->");
+        Assert.True(document.LoadFromFile(file));
+        Assert.False(File.Exists("120011399"));
     }
 }

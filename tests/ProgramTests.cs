@@ -31,6 +31,17 @@ public class ProgramTests
     }
 
     [Fact]
+    public void WritesAppendsAndReadsBackAFile()
+    {
+        var file = new LogFile(Path.GetTempFileName());
+        Assert.True(file.Open(FileMode.Create));
+        Assert.True(file.WriteText("xab", 1, 2));
+        file.AppendText("cd");
+        Assert.Equal("abcd", System.Text.Encoding.UTF8.GetString(file.ReadAllBytes()));
+        file.Close();
+    }
+
+    [Fact]
     public void ComparesLayoutStylesByValue()
     {
         var style = new LayoutStyle();

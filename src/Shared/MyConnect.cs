@@ -29,10 +29,10 @@ namespace Shared
         private readonly string LocalOleSettings = string.Empty;
         /// <summary>
         /// Indexed by DATABASE, so this must keep one entry per ProviderString entry in the same
-        /// order. Only SQL Server (index 0) quotes identifiers with a double quote; every other
-        /// kind keeps the backtick.
+        /// order. Only SQL Server (index 0) and PostgreSQL (index 6) quote identifiers with a double
+        /// quote; every other kind keeps the backtick.
         /// </summary>
-        public char[] Separator = { '"', '`', '`', '`', '`', '`' };
+        public char[] Separator = { '"', '`', '`', '`', '`', '`', '"' };
         /// <summary>
         /// Indexed by DATABASE and filled by string.Format in Login. Placeholders are {0} server or
         /// file, {1} database, {2} login, {3} password. The entries that take only {0} get the
@@ -54,7 +54,12 @@ namespace Shared
                                                     "Driver={Microsoft ODBC for ORACLE};" +
                                                     "SERVER={0};",
                                                     "Data Source={0}.db3",
-                                                    "Provider={0}"};
+                                                    "Provider={0}",
+                                                    "Provider=PostgreSQL OLE DB Provider;" + // 6 PostgreSQL
+                                                    "Data Source={0};" +
+                                                    "location={1};" +
+                                                    "User ID={2};" +
+                                                    "password={3};"};
 
         /// <summary>
         /// Selects both the ProviderString and the Separator entry. It starts at 1 (Access), so a
@@ -264,7 +269,7 @@ namespace Shared
             // method.
             if (DatabaseType == "Access")
             {
-                foreach (MyQuery myQ in OpenedQuery)
+                foreach (MyQuery myQ in new List<MyQuery>(OpenedQuery))
                 {
                     myQ.Refresh(false);
                 }
@@ -330,8 +335,8 @@ namespace Shared
                 }
                 else if (ProviderName == "postgre sql oledb 4.0")
                 {
-                    DATABASE = 4;
-                    Connection.ConnectionString = string.Format(ProviderString[DATABASE], DatabaseName);
+                    DATABASE = 6;
+                    Connection.ConnectionString = string.Format(ProviderString[DATABASE], ServerAddress, DatabaseName, MyLoginName, MyPassword);
                 }
                 else if (ProviderName == "oledb")
                 {
@@ -418,7 +423,7 @@ namespace Shared
                     }
                     else if (items.GetCaption() == "DateTime" || items.GetCaption() == "TimeSpan")
                     {
-                        if (ProviderName == "sql server" || ProviderName == "mysql_odbc_8.0_ansi_driver")
+                        if (ProviderName == "sql server" || ProviderName == "mysql_odbc_8.0_ansi_driver" || ProviderName == "access")
                         {
                             SQL2 = string.Format("{0} DateTime {1},", items.Name, items.IsSelected() ? "PRIMARY KEY" : string.Empty);
                         }

@@ -205,6 +205,7 @@ namespace Shared
                     command.Parameters.Add(new OleDbParameter(item2.Name, item2.Value));
                 }
                 OleReader = command.ExecuteReader();
+                db.OpenedQuery.Add(this);
                 RowCount = OleReader.RecordsAffected;
                 FieldCount = OleReader.FieldCount;
                 // The arrays keep their size from the constructor. A statement with more columns
@@ -323,7 +324,7 @@ namespace Shared
                 {
                     if (dataTypeName == "SMALLINT" || dataTypeName == "INTEGER" || dataTypeName == "COUNTER" || dataTypeName == "AUTOINCREMENT")
                     {
-                        result = OleReader.GetString(FieldPos);
+                        result = OleReader.GetValue(FieldPos).ToString();
                     }
                     else if (dataTypeName == "CURRENCY" || dataTypeName == "DECIMAL" || dataTypeName == "NUMERIC")
                     {

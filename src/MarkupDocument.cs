@@ -18,23 +18,23 @@ public sealed class MarkupDocument
 	{
 	}
 	/// <summary>
-	/// A null parent puts the node at top level. If brd() is true, the node gets a new child list
+	/// A null parent puts the node at top level. If IsContainer() is true, the node gets a new child list
 	/// and that list is returned for its children to go into; otherwise the list the node was added
 	/// to is returned.
 	/// </summary>
 	public List<MarkupNode> AddNode(List<MarkupNode> parent, MarkupNode node)
 	{
-		node.adu(parent);
+		node.SetParent(parent);
 		// A name that still starts with '<' is raw tag text and is reworked by
 		// ExtractRootAttributes before the node is stored. An empty name throws here.
-		if (node.adw()[0] == '<')
+		if (node.GetName()[0] == '<')
 		{
 			ExtractRootAttributes(node);
 		}
-		if (node.brd())
+		if (node.IsContainer())
 		{
 			List<MarkupNode> children = new List<MarkupNode>();
-			node.adt(children);
+			node.SetChildren(children);
 			if (parent == null)
 			{
 				rootNodes.Add(node);
@@ -72,9 +72,9 @@ public sealed class MarkupDocument
 		{
 			foreach (MarkupNode node in nodes)
 			{
-				if (node.brd() && node.brf() != null)
+				if (node.IsContainer() && node.GetChildren() != null)
 				{
-					RemoveLeaves(node.brf());
+					RemoveLeaves(node.GetChildren());
 				}
 				else
 				{
@@ -144,15 +144,15 @@ public sealed class MarkupDocument
 		{
 			if (result == null)
 			{
-				if (node.brd() && node.brf() != null && node.adw() == name)
+				if (node.IsContainer() && node.GetChildren() != null && node.GetName() == name)
 				{
-					return node.brf();
+					return node.GetChildren();
 				}
 				else
 				{
-					if (node.brd() && node.brf() != null)
+					if (node.IsContainer() && node.GetChildren() != null)
 					{
-						result = FindChildrenByName(node.brf(), name);
+						result = FindChildrenByName(node.GetChildren(), name);
 					}
 				}
 			}
@@ -160,13 +160,13 @@ public sealed class MarkupDocument
 		return result;
 	}
 	/// <summary>
-	/// Looks one level deep only, and only at leaves: brd() false and no child list.
+	/// Looks one level deep only, and only at leaves: IsContainer() false and no child list.
 	/// </summary>
 	public MarkupNode FindLeafByName(List<MarkupNode> nodes, string name)
 	{
 		foreach (MarkupNode node in nodes ?? rootNodes)
 		{
-			if (!node.brd() && node.brf() == null && node.adw() == name)
+			if (!node.IsContainer() && node.GetChildren() == null && node.GetName() == name)
 			{
 				return node;
 			}
@@ -174,7 +174,7 @@ public sealed class MarkupDocument
 		return null;
 	}
 	/// <summary>
-	/// A name match is enough when the pattern has no adx() value. Otherwise the values must be
+	/// A name match is enough when the pattern has no GetValue() value. Otherwise the values must be
 	/// equal as strings. The first match wins, and the result is null if none matches.
 	/// </summary>
 	public MarkupNode FindMatchingNode(List<MarkupNode> nodes, MarkupNode pattern)
@@ -182,11 +182,11 @@ public sealed class MarkupDocument
 		MarkupNode result = null;
 		foreach (MarkupNode node in nodes)
 		{
-			if (node.adw() == pattern.adw())
+			if (node.GetName() == pattern.GetName())
 			{
-				if (pattern.adx() != null)
+				if (pattern.GetValue() != null)
 				{
-					if (!(node.adx() == pattern.adx()))
+					if (!(node.GetValue() == pattern.GetValue()))
 					{
 						continue;
 					}
@@ -203,13 +203,13 @@ public sealed class MarkupDocument
 		return result;
 	}
 	/// <summary>
-	/// Does not recurse. Matches on aed() equality or on the name containing text as a substring.
+	/// Does not recurse. Matches on GetAttributeValue() equality or on the name containing text as a substring.
 	/// </summary>
 	public MarkupNode FindNodeContaining(List<MarkupNode> nodes, string text)
 	{
 		foreach (MarkupNode node in nodes)
 		{
-			if (node.aed() == text || node.adw().Contains(text))
+			if (node.GetAttributeValue() == text || node.GetName().Contains(text))
 			{
 				return node;
 			}
@@ -259,7 +259,7 @@ public sealed class MarkupDocument
 		string headerText;
 		foreach (MarkupNode node in nodes)
 		{
-			if (node.brd() && node.brf() != null)
+			if (node.IsContainer() && node.GetChildren() != null)
 			{
 				// An indent of depth * 2 spaces: depth 2 gives four spaces, depth 0 gives none.
 				line = string.Format(indentFormat, depth == 0 ? string.Empty : padding.PadLeft(depth * 2, ' '));
@@ -272,18 +272,18 @@ public sealed class MarkupDocument
 						headerText = GetCharset() == string.Empty ? header : header.Replace(GetCharset(), ResourceStrings.bet(120006430));
 						text = text + headerText;
 					}
-					tag = string.Format(rootFormat, node.adw(), rootName);
+					tag = string.Format(rootFormat, node.GetName(), rootName);
 					rootWritten = true;
 				}
 				else
 				{
-					if (node.aeb() != null)
+					if (node.GetPrefix() != null)
 					{
-						tag = string.Format(openPrefixedFormat, node.aeb(), node.adw());
+						tag = string.Format(openPrefixedFormat, node.GetPrefix(), node.GetName());
 					}
 					else
 					{
-						tag = string.Format(openFormat, node.adw());
+						tag = string.Format(openFormat, node.GetName());
 					}
 				}
 				line = line + tag + newLine;
@@ -291,16 +291,16 @@ public sealed class MarkupDocument
 				// depth goes in by ref and is restored after the recursive call, so the closing
 				// tag gets the same indent as its opening tag.
 				depth = depth + 1;
-				BuildText(ref text, node.brf(), ref depth);
+				BuildText(ref text, node.GetChildren(), ref depth);
 				depth = depth - 1;
 				line = string.Format(indentFormat, depth == 0 ? string.Empty : padding.PadLeft(depth * 2, ' '));
-				if (node.aeb() != null)
+				if (node.GetPrefix() != null)
 				{
-					tag = string.Format(closePrefixedFormat, node.aeb(), node.adw());
+					tag = string.Format(closePrefixedFormat, node.GetPrefix(), node.GetName());
 				}
 				else
 				{
-					tag = string.Format(closeFormat, node.adw());
+					tag = string.Format(closeFormat, node.GetName());
 				}
 				line = line + tag + newLine;
 				text = text + line;
@@ -308,47 +308,47 @@ public sealed class MarkupDocument
 			else
 			{
 				line = string.Format(indentFormat, depth == 0 ? string.Empty : padding.PadLeft(depth * 2, ' '));
-				// There are three leaf shapes. With both aec() and aed(), one formatted element is
-				// written. With aec() alone, only the indent and newline are written. Otherwise
+				// There are three leaf shapes. With both GetAttributeName() and GetAttributeValue(), one formatted element is
+				// written. With GetAttributeName() alone, only the indent and newline are written. Otherwise
 				// the output is open tag, escaped value, close tag.
-				if (node.aec() != null && node.aed() != null)
+				if (node.GetAttributeName() != null && node.GetAttributeValue() != null)
 				{
-					if (node.aeb() != null)
+					if (node.GetPrefix() != null)
 					{
-						tag = string.Format(leafPrefixedFormat, node.aeb(), node.adw(), node.aec(), node.aed(), EscapeText(node.adx()), node.aeb(), node.adw());
+						tag = string.Format(leafPrefixedFormat, node.GetPrefix(), node.GetName(), node.GetAttributeName(), node.GetAttributeValue(), EscapeText(node.GetValue()), node.GetPrefix(), node.GetName());
 					}
 					else
 					{
-						tag = string.Format(leafFormat, node.adw(), node.aec(), node.aed(), EscapeText(node.adx()), node.adw());
+						tag = string.Format(leafFormat, node.GetName(), node.GetAttributeName(), node.GetAttributeValue(), EscapeText(node.GetValue()), node.GetName());
 					}
 				}
 				else
 				{
-					if (node.aec() != null && node.aed() == null)
+					if (node.GetAttributeName() != null && node.GetAttributeValue() == null)
 					{
 						tag = string.Empty;
 					}
 					else
 					{
-						if (node.aeb() != null)
+						if (node.GetPrefix() != null)
 						{
-							tag = string.Format(openPrefixedFormat, node.aeb(), node.adw());
+							tag = string.Format(openPrefixedFormat, node.GetPrefix(), node.GetName());
 						}
 						else
 						{
-							tag = string.Format(openFormat, node.adw());
+							tag = string.Format(openFormat, node.GetName());
 						}
 						line += tag;
-						line += EscapeText(node.adx());
-						if (node.aeb() != null)
+						line += EscapeText(node.GetValue());
+						if (node.GetPrefix() != null)
 						{
 							// The closing name is cut at the separator, so a name carrying extra
 							// text after it closes with only the part before.
-							tag = string.Format(closePrefixedFormat, node.aeb(), TrimAtSeparator(node.adw()));
+							tag = string.Format(closePrefixedFormat, node.GetPrefix(), TrimAtSeparator(node.GetName()));
 						}
 						else
 						{
-							tag = string.Format(closeFormat, TrimAtSeparator(node.adw()));
+							tag = string.Format(closeFormat, TrimAtSeparator(node.GetName()));
 						}
 					}
 				}
@@ -415,7 +415,7 @@ public sealed class MarkupDocument
 		closePrefixedFormat = ResourceStrings.bet(120006505);
 		foreach (MarkupNode node in nodes)
 		{
-			if (node.brd() && node.brf() != null)
+			if (node.IsContainer() && node.GetChildren() != null)
 			{
 				line = string.Format(indentFormat, depth == 0 ? string.Empty : padding.PadLeft(depth * 2, ' '));
 				if (depth == 0 && rootName != null && !headerWritten)
@@ -425,7 +425,7 @@ public sealed class MarkupDocument
 						headerText = GetCharset() == string.Empty ? header : header.Replace(GetCharset(), ResourceStrings.bet(120006430));
 						file.WriteText(headerText, 0, headerText.Length);
 					}
-					tag = string.Format(rootFormat, node.adw(), rootName);
+					tag = string.Format(rootFormat, node.GetName(), rootName);
 					headerWritten = true;
 				}
 				else
@@ -438,28 +438,28 @@ public sealed class MarkupDocument
 						file.WriteText(fallbackHeaderText, 0, fallbackHeaderText.Length);
 						headerWritten = true;
 					}
-					if (node.aeb() != null)
+					if (node.GetPrefix() != null)
 					{
-						tag = string.Format(openPrefixedFormat, node.aeb(), node.adw());
+						tag = string.Format(openPrefixedFormat, node.GetPrefix(), node.GetName());
 					}
 					else
 					{
-						tag = string.Format(openFormat, node.adw());
+						tag = string.Format(openFormat, node.GetName());
 					}
 				}
 				line = line + tag + newLine;
 				file.WriteText(line, 0, line.Length);
 				depth = depth + 1;
-				WriteNodes(file, node.brf(), ref depth);
+				WriteNodes(file, node.GetChildren(), ref depth);
 				depth = depth - 1;
 				line = string.Format(indentFormat, depth == 0 ? string.Empty : padding.PadLeft(depth * 2, ' '));
-				if (node.aeb() != null)
+				if (node.GetPrefix() != null)
 				{
-					tag = string.Format(closePrefixedFormat, node.aeb(), node.adw());
+					tag = string.Format(closePrefixedFormat, node.GetPrefix(), node.GetName());
 				}
 				else
 				{
-					tag = string.Format(closeFormat, node.adw());
+					tag = string.Format(closeFormat, node.GetName());
 				}
 				line = line + tag + newLine;
 				file.WriteText(line, 0, line.Length);
@@ -467,42 +467,42 @@ public sealed class MarkupDocument
 			else
 			{
 				line = string.Format(indentFormat, depth == 0 ? string.Empty : padding.PadLeft(depth * 2, ' '));
-				if (node.aec() != null && node.aed() != null)
+				if (node.GetAttributeName() != null && node.GetAttributeValue() != null)
 				{
-					if (node.aeb() != null)
+					if (node.GetPrefix() != null)
 					{
-						tag = string.Format(leafPrefixedFormat, node.aeb(), node.adw(), node.aec(), node.aed(), EscapeText(node.adx()), node.aeb(), node.adw());
+						tag = string.Format(leafPrefixedFormat, node.GetPrefix(), node.GetName(), node.GetAttributeName(), node.GetAttributeValue(), EscapeText(node.GetValue()), node.GetPrefix(), node.GetName());
 					}
 					else
 					{
-						tag = string.Format(leafFormat, node.adw(), node.aec(), node.aed(), EscapeText(node.adx()), node.adw());
+						tag = string.Format(leafFormat, node.GetName(), node.GetAttributeName(), node.GetAttributeValue(), EscapeText(node.GetValue()), node.GetName());
 					}
 				}
 				else
 				{
-					if (node.aec() != null && node.aed() == null)
+					if (node.GetAttributeName() != null && node.GetAttributeValue() == null)
 					{
 						tag = string.Empty;
 					}
 					else
 					{
-						if (node.aeb() != null)
+						if (node.GetPrefix() != null)
 						{
-							tag = string.Format(openPrefixedFormat, node.aeb(), node.adw());
+							tag = string.Format(openPrefixedFormat, node.GetPrefix(), node.GetName());
 						}
 						else
 						{
-							tag = string.Format(openFormat, node.adw());
+							tag = string.Format(openFormat, node.GetName());
 						}
 						line += tag;
-						line += EscapeText(node.adx());
-						if (node.aeb() != null)
+						line += EscapeText(node.GetValue());
+						if (node.GetPrefix() != null)
 						{
-							tag = string.Format(closePrefixedFormat, node.aeb(), TrimAtSeparator(node.adw()));
+							tag = string.Format(closePrefixedFormat, node.GetPrefix(), TrimAtSeparator(node.GetName()));
 						}
 						else
 						{
-							tag = string.Format(closeFormat, TrimAtSeparator(node.adw()));
+							tag = string.Format(closeFormat, TrimAtSeparator(node.GetName()));
 						}
 					}
 				}
@@ -901,7 +901,7 @@ public sealed class MarkupDocument
 	/// </summary>
 	private void ExtractRootAttributes(MarkupNode node)
 	{
-		string name = node.adw();
+		string name = node.GetName();
 		string stripped = string.Empty;
 		int i;
 		for (i = 0; i < name.Length; i++)
@@ -916,11 +916,11 @@ public sealed class MarkupDocument
 		{
 			name = stripped.Substring(pos).Trim();
 			SetRootName(name);
-			node.adw(stripped.Substring(0, pos).Trim());
+			node.SetName(stripped.Substring(0, pos).Trim());
 		}
 		else
 		{
-			node.adw(stripped);
+			node.SetName(stripped);
 		}
 	}
 	/// <summary>

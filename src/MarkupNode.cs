@@ -27,17 +27,17 @@ public sealed class MarkupNode
 		this.prefix = prefix;
 	}
 
-	public string adw()
+	public string GetName()
 	{
 		return name;
 	}
 
-	public void adw(string value)
+	public void SetName(string value)
 	{
 		name = value;
 	}
 
-	public string adx()
+	public string GetValue()
 	{
 		return value;
 	}
@@ -45,7 +45,7 @@ public sealed class MarkupNode
 	/// <summary>
 	/// The namespace prefix written before the name, or null.
 	/// </summary>
-	public string aeb()
+	public string GetPrefix()
 	{
 		return prefix;
 	}
@@ -54,35 +54,35 @@ public sealed class MarkupNode
 	/// The attribute name of a leaf's tag. Attributes stay in the name as parsed, so a node holds
 	/// none apart and this is null.
 	/// </summary>
-	public string aec()
+	public string GetAttributeName()
 	{
 		return null;
 	}
 
 	/// <summary>
-	/// The attribute value that goes with aec(); null as well.
+	/// The attribute value that goes with GetAttributeName(); null as well.
 	/// </summary>
-	public string aed()
+	public string GetAttributeValue()
 	{
 		return null;
 	}
 
-	public bool brd()
+	public bool IsContainer()
 	{
 		return container;
 	}
 
-	public List<MarkupNode> brf()
+	public List<MarkupNode> GetChildren()
 	{
 		return children;
 	}
 
-	public void adt(List<MarkupNode> value)
+	public void SetChildren(List<MarkupNode> value)
 	{
 		children = value;
 	}
 
-	public void adu(List<MarkupNode> value)
+	public void SetParent(List<MarkupNode> value)
 	{
 		parent = value;
 	}

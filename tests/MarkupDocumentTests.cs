@@ -32,11 +32,11 @@ public class MarkupDocumentTests
         Assert.Same(items, document.FindChildrenByName(null, "items"));
         Assert.Null(document.FindChildrenByName(null, "item"));
         List<MarkupNode> header = document.FindChildrenByName(null, "header");
-        Assert.Equal("1.0", document.FindLeafByName(header, "version").adx());
+        Assert.Equal("1.0", document.FindLeafByName(header, "version").GetValue());
         Assert.Null(document.FindLeafByName(null, "version"));
-        Assert.Equal("a&b", document.FindMatchingNode(items, new MarkupNode("item", null)).adx());
+        Assert.Equal("a&b", document.FindMatchingNode(items, new MarkupNode("item", null)).GetValue());
         Assert.Null(document.FindMatchingNode(items, new MarkupNode("item", "other", null)));
-        Assert.Equal("item", document.FindNodeContaining(items, "te").adw());
+        Assert.Equal("item", document.FindNodeContaining(items, "te").GetName());
         Assert.Null(document.FindNodeContaining(items, "x"));
         Assert.Single(document.GetRootNodes());
     }
@@ -46,7 +46,7 @@ public class MarkupDocumentTests
     {
         var document = new MarkupDocument();
         document.AddNode(null, new MarkupNode("<root 120006906=\"urn:x\">", null));
-        Assert.Equal("root", document.GetRootNodes()[0].adw());
+        Assert.Equal("root", document.GetRootNodes()[0].GetName());
         Assert.Equal("120006906=\"urn:x\"", document.GetRootName());
     }
 

@@ -12,11 +12,11 @@ public class ProgramTests
     {
         MarkupDocument tree = DatabaseUpgrader.BuildSchemaTree(new ObservableCollection<gq> { new gq("Main", "shop", "db1", "admin"), new gq("Old", "shop2", "db2", "guest") });
         Assert.Equal("119997288", tree.GetRootName());
-        var root = Assert.Single(tree.GetRootNodes()).brf();
+        var root = Assert.Single(tree.GetRootNodes()).GetChildren();
         Assert.Equal(2, root.Count);
         var entries = tree.FindChildrenByName(root, "120004196");
         Assert.Equal(2, entries.Count);
-        Assert.Equal(new[] { "Old", "shop2", "db2", "guest" }, entries[1].brf().ConvertAll(n => n.adx()));
+        Assert.Equal(new[] { "Old", "shop2", "db2", "guest" }, entries[1].GetChildren().ConvertAll(n => n.GetValue()));
     }
 
     [Fact]

@@ -186,7 +186,7 @@ public sealed class MarkupDocument
 			{
 				if (pattern.GetValue() != null)
 				{
-					if (!(node.GetValue() == pattern.GetValue()))
+					if (node.GetValue() != pattern.GetValue())
 					{
 						continue;
 					}
@@ -216,7 +216,7 @@ public sealed class MarkupDocument
 		}
 		return null;
 	}
-	public string GetSuffix()
+	public string GetHeader()
 	{
 		return header;
 	}
@@ -608,7 +608,6 @@ public sealed class MarkupDocument
 			}
 			buffer[length] = 0;
 			string openingTag;
-			char ch;
 			string content;
 			int nodeCount = 0;
 			i = 0;
@@ -667,15 +666,11 @@ public sealed class MarkupDocument
 								{
 									if (text[i] == '<')
 									{
-										string before = closingTag;
-										ch = text[i];
-										closingTag = before + ch.ToString() + ResourceStrings.bet(120008737);
+										closingTag += text[i].ToString() + ResourceStrings.bet(120008737);
 									}
 									else
 									{
-										string previous = closingTag;
-										ch = text[i];
-										closingTag = previous + ch.ToString();
+										closingTag += text[i].ToString();
 									}
 								}
 								closingTag += ResourceStrings.bet(120006456);

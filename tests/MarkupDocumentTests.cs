@@ -56,7 +56,7 @@ public class MarkupDocumentTests
         var document = new MarkupDocument();
         document.ParseHeader(" <?head 120006633\"UTF-8\"?> ");
         Assert.Equal("UTF-8", document.GetCharset());
-        Assert.Equal("<?head 120006633\"UTF-8\"?>" + NewLine, document.GetSuffix());
+        Assert.Equal("<?head 120006633\"UTF-8\"?>" + NewLine, document.GetHeader());
         document.ParseHeader("<?head?>");
         Assert.Equal("UTF-8", document.GetCharset());
     }

@@ -15,22 +15,22 @@ internal sealed class DatabaseUpgrader
 	/// empty list still yields the fixed nodes. Each AddNode call returns the child list that the next
 	/// level is attached to.
 	/// </summary>
-	public static MarkupDocument BuildSchemaTree(ObservableCollection<gq> list)
+	public static MarkupDocument BuildSchemaTree(ObservableCollection<DatabaseEntry> list)
 	{
 		MarkupDocument builder = new MarkupDocument();
 		builder.SetRootName(ResourceStrings.bet(119997288));
-		List<MarkupNode> root = builder.AddNode((List<MarkupNode>)null, new MarkupNode(ResourceStrings.bet(119997237), (string)null));
-		List<MarkupNode> header = builder.AddNode(root, new MarkupNode(ResourceStrings.bet(119997220), (string)null));
-		builder.AddNode(header, new MarkupNode(ResourceStrings.bet(119997649), ResourceStrings.bet(119997663), (string)null));
-		List<MarkupNode> parent = builder.AddNode(root, new MarkupNode(ResourceStrings.bet(120004196), (string)null));
+		List<MarkupNode> root = builder.AddNode(null, new MarkupNode(ResourceStrings.bet(119997237), null));
+		List<MarkupNode> header = builder.AddNode(root, new MarkupNode(ResourceStrings.bet(119997220), null));
+		builder.AddNode(header, new MarkupNode(ResourceStrings.bet(119997649), ResourceStrings.bet(119997663), null));
+		List<MarkupNode> parent = builder.AddNode(root, new MarkupNode(ResourceStrings.bet(120004196), null));
 
-		foreach (gq item in list)
+		foreach (DatabaseEntry item in list)
 		{
-			List<MarkupNode> entry = builder.AddNode(parent, new MarkupNode(ResourceStrings.bet(119997637), (string)null));
-			builder.AddNode(entry, new MarkupNode(ResourceStrings.bet(120004205), item.Name, (string)null));
-			builder.AddNode(entry, new MarkupNode(ResourceStrings.bet(120004120), item.Database, (string)null));
-			builder.AddNode(entry, new MarkupNode(ResourceStrings.bet(120004107), item.azl(), (string)null));
-			builder.AddNode(entry, new MarkupNode(ResourceStrings.bet(120004149), item.azk(), (string)null));
+			List<MarkupNode> entry = builder.AddNode(parent, new MarkupNode(ResourceStrings.bet(119997637), null));
+			builder.AddNode(entry, new MarkupNode(ResourceStrings.bet(120004205), item.Name, null));
+			builder.AddNode(entry, new MarkupNode(ResourceStrings.bet(120004120), item.Database, null));
+			builder.AddNode(entry, new MarkupNode(ResourceStrings.bet(120004107), item.GetServer(), null));
+			builder.AddNode(entry, new MarkupNode(ResourceStrings.bet(120004149), item.GetLogin(), null));
 		}
 		return builder;
 	}
@@ -41,10 +41,9 @@ internal sealed class DatabaseUpgrader
 	/// </summary>
 	public static async Task<bool> CheckLoginAsync(string login)
 	{
-		new Clock();
-		ej client = new ej();
-		client.apb(ResourceStrings.bet(119997271), ResourceStrings.bet(119997261));
-		string result = await client.apc(ResourceStrings.bet(119997307), login);
+		SignInClient client = new SignInClient();
+		client.SetService(ResourceStrings.bet(119997271), ResourceStrings.bet(119997261));
+		string result = await client.PostLoginAsync(ResourceStrings.bet(119997307), login);
 		if (result != ResourceStrings.bet(119997280))
 		{
 			return false;
@@ -444,23 +443,23 @@ internal sealed class DatabaseUpgrader
 	/// count mismatch on a table outside the exempt set, or on the first failed insert. An empty
 	/// source with matching counts returns true.
 	/// </summary>
-	public static bool CopyTableRows(Window window, Shared.MyConnect source, Shared.MyConnect target, DbTransactionHolder transaction, string table_name)
+	public static bool CopyTableRows(Window window, Shared.MyConnect source, Shared.MyConnect target, DbTransactionHolder transaction, string tableName)
 	{
 		bool result = false;
 
 		string text = ResourceStrings.bet(120000409);
-		Shared.MyQuery sourceQuery = source.AddQuery(string.Format(text, table_name), new List<QueryParameter>(), true);
-		Shared.MyQuery targetQuery = target.AddQuery(string.Format(text, table_name), new List<QueryParameter>(), true, transaction);
+		Shared.MyQuery sourceQuery = source.AddQuery(string.Format(text, tableName), new List<QueryParameter>(), true);
+		Shared.MyQuery targetQuery = target.AddQuery(string.Format(text, tableName), new List<QueryParameter>(), true, transaction);
 
 		// For example, 12 source fields against 12 target fields passes. 12 against 14 passes only
 		// for the five table names listed below.
 		result = sourceQuery.FieldCount == targetQuery.FieldCount;
 		if (!result)
 		{
-			result = (table_name == ResourceStrings.bet(119997597) || table_name == ResourceStrings.bet(119997602) || table_name == ResourceStrings.bet(119997623) || table_name == ResourceStrings.bet(119997590) || table_name == ResourceStrings.bet(119997551));
+			result = (tableName == ResourceStrings.bet(119997597) || tableName == ResourceStrings.bet(119997602) || tableName == ResourceStrings.bet(119997623) || tableName == ResourceStrings.bet(119997590) || tableName == ResourceStrings.bet(119997551));
 			if (!result)
 			{
-				MessageDialog.Show(window, ResourceStrings.bet(119996541), string.Format(ResourceStrings.bet(120000433), sourceQuery.FieldCount, targetQuery.FieldCount, table_name), MessageIcon.Error);
+				MessageDialog.Show(window, ResourceStrings.bet(119996541), string.Format(ResourceStrings.bet(120000433), sourceQuery.FieldCount, targetQuery.FieldCount, tableName), MessageIcon.Error);
 			}
 		}
 
@@ -474,7 +473,7 @@ internal sealed class DatabaseUpgrader
 				{
 					targetQuery.FieldPut(i, sourceQuery.FieldGet(i));
 				}
-				result = targetQuery.Insert(table_name, transaction) >= 0;
+				result = targetQuery.Insert(tableName, transaction) >= 0;
 				sourceQuery.Skip();
 			}
 		}

@@ -10,7 +10,7 @@ public class ProgramTests
     [Fact]
     public void BuildsTheSchemaTreeOfADatabaseList()
     {
-        MarkupDocument tree = DatabaseUpgrader.BuildSchemaTree(new ObservableCollection<gq> { new gq("Main", "shop", "db1", "admin"), new gq("Old", "shop2", "db2", "guest") });
+        MarkupDocument tree = DatabaseUpgrader.BuildSchemaTree(new ObservableCollection<DatabaseEntry> { new DatabaseEntry("Main", "shop", "db1", "admin"), new DatabaseEntry("Old", "shop2", "db2", "guest") });
         Assert.Equal("119997288", tree.GetRootName());
         var root = Assert.Single(tree.GetRootNodes()).GetChildren();
         Assert.Equal(2, root.Count);

@@ -2,12 +2,12 @@
 /// One entry of the database list that DatabaseUpgrader.BuildSchemaTree writes out: its name, its
 /// database, and the server and login it is reached with.
 /// </summary>
-internal sealed class gq
+internal sealed class DatabaseEntry
 {
 	private readonly string server;
 	private readonly string login;
 
-	public gq(string name, string database, string server, string login)
+	public DatabaseEntry(string name, string database, string server, string login)
 	{
 		Name = name;
 		Database = database;
@@ -19,12 +19,12 @@ internal sealed class gq
 
 	public string Database { get; set; }
 
-	public string azl()
+	public string GetServer()
 	{
 		return server;
 	}
 
-	public string azk()
+	public string GetLogin()
 	{
 		return login;
 	}

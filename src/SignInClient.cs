@@ -4,21 +4,21 @@ using System.Net.Http;
 using System.Threading.Tasks;
 
 /// <summary>
-/// Web client of the sign-in service: apb sets the service address and key, apc posts a login
-/// with that key and returns the reply text.
+/// Web client of the sign-in service: SetService sets the service address and key,
+/// PostLoginAsync posts a login with that key and returns the reply text.
 /// </summary>
-internal sealed class ej
+internal sealed class SignInClient
 {
 	private readonly HttpClient client = new HttpClient();
 	private string key;
 
-	public void apb(string address, string value)
+	public void SetService(string address, string value)
 	{
 		client.BaseAddress = new Uri(address);
 		key = value;
 	}
 
-	public async Task<string> apc(string path, string login)
+	public async Task<string> PostLoginAsync(string path, string login)
 	{
 		FormUrlEncodedContent content = new FormUrlEncodedContent(new Dictionary<string, string>
 		{

@@ -67,10 +67,10 @@ internal sealed class Clock
 	}
 
 	/// <summary>
-	/// Puts a window back where ng stored it under the same key and title. Without a stored place
-	/// the window keeps its own.
+	/// Puts a window back where SaveWindow stored it under the same key and title. Without a stored
+	/// place the window keeps its own.
 	/// </summary>
-	public static void nf(string key, string title, Window window)
+	public static void RestoreWindow(string key, string title, Window window)
 	{
 		string stored = GetSetting(WindowStateRecord.SettingName(key, title));
 		if (stored != null)
@@ -86,7 +86,7 @@ internal sealed class Clock
 	/// <summary>
 	/// Stores a window's place in the program's .config file.
 	/// </summary>
-	public static void ng(WindowStateRecord record)
+	public static void SaveWindow(WindowStateRecord record)
 	{
 		Configuration config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
 		config.AppSettings.Settings.Remove(record.GetSettingName());

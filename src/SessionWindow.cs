@@ -13,16 +13,16 @@ public sealed class SessionWindow : Window {
     public SessionWindow() { }
 
     protected override void OnSourceInitialized(EventArgs e) {
-        Clock.nf(string.Empty, Title, this);
+        Clock.RestoreWindow(string.Empty, Title, this);
         base.OnSourceInitialized(e);
     }
 
     protected override void OnClosed(EventArgs e) {
         WindowStateRecord record = new WindowStateRecord();
-        record.avo(string.Empty);
-        record.avp(Title);
-        record.avo(this);
-        Clock.ng(record);
+        record.SetKey(string.Empty);
+        record.SetTitle(Title);
+        record.SetBounds(this);
+        Clock.SaveWindow(record);
         // Returns focus to the owning window; unowned windows skip this.
         if (Owner != null) {
             Owner.Focus();

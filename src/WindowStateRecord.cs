@@ -10,12 +10,12 @@ internal sealed class WindowStateRecord
 	private string title = string.Empty;
 	private Rect bounds;
 
-	public void avo(string value)
+	public void SetKey(string value)
 	{
 		key = value;
 	}
 
-	public void avp(string value)
+	public void SetTitle(string value)
 	{
 		title = value;
 	}
@@ -23,7 +23,7 @@ internal sealed class WindowStateRecord
 	/// <summary>
 	/// A maximized or minimized window is stored with the place it has when restored.
 	/// </summary>
-	public void avo(Window window)
+	public void SetBounds(Window window)
 	{
 		bounds = window.WindowState == WindowState.Normal ? new Rect(window.Left, window.Top, window.Width, window.Height) : window.RestoreBounds;
 	}

@@ -88,7 +88,7 @@ internal sealed class LayoutStyle : IEquatable<LayoutStyle>
 	public static bool AreEqual(LayoutStyle left, LayoutStyle right)
 	{
 		// The reference check comes first, so two nulls compare equal.
-		if ((object)left == (object)right)
+		if (left == right)
 		{
 			return true;
 		}

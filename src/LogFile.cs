@@ -229,7 +229,7 @@ internal sealed class LogFile
             {
                 var clock = new Clock();
                 // The line is encoded with Encoding.Default, not with the instance encoding.
-                var bytes = Encoding.Default.GetBytes(clock.Readf(DateTime.Now) + ResourceStrings.bet(120010296) + Environment.MachineName + ResourceStrings.bet(120011447) + (string)Clock.GetSetting(ResourceStrings.bet(120011453)) + ResourceStrings.bet(120011447) + message + ResourceStrings.bet(120011438));
+                var bytes = Encoding.Default.GetBytes(clock.Readf(DateTime.Now) + ResourceStrings.bet(120010296) + Environment.MachineName + ResourceStrings.bet(120011447) + Clock.GetSetting(ResourceStrings.bet(120011453)) + ResourceStrings.bet(120011447) + message + ResourceStrings.bet(120011438));
                 // OpenOrCreate keeps existing content, and a freshly opened stream starts at 0.
                 // Seeking to the end is what makes this an append instead of an overwrite.
                 log.Seek(0L, SeekOrigin.End);

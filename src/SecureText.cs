@@ -70,7 +70,7 @@ internal sealed class SecureText : ISecureBuffer, IDisposable
                 }
                 else
                 {
-                    secret.AppendChar(Encode((byte)0, length));
+                    secret.AppendChar(Encode(0, length));
                     length++;
                     continue;
                 }

@@ -41,7 +41,7 @@ public sealed class TreeItem {
 	/// Each instance gets its own brush, pure red with RGB 255,0,0, so changing one node's
 	/// highlight leaves others unchanged.
 	/// </summary>
-	public SolidColorBrush HighlightBrush = new SolidColorBrush(Color.FromRgb((byte)255, (byte)0, (byte)0));
+	public SolidColorBrush HighlightBrush = new SolidColorBrush(Color.FromRgb(255, 0, 0));
 
 	public string Name { get; set; }
 

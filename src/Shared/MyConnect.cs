@@ -102,7 +102,7 @@ namespace Shared
                 if (l.Open(FileMode.OpenOrCreate))
                 {
                     Clock vs = new Clock();
-                    byte[] b = Encoding.Default.GetBytes(vs.Readf(DateTime.Now) + " - " + Environment.MachineName + " - " + (string)Clock.GetSetting("TerminalName") + " - "
+                    byte[] b = Encoding.Default.GetBytes(vs.Readf(DateTime.Now) + " - " + Environment.MachineName + " - " + Clock.GetSetting("TerminalName") + " - "
                                                        + msg + "\n");
                     l.Seek(0L, SeekOrigin.End);
                     l.WriteBytes(b, 0, b.Length);
@@ -127,7 +127,7 @@ namespace Shared
                 query.FieldPut("DataHorario", DateTime.Now);
                 query.FieldPut("Hora", v.Finetimef(DateTime.Now));
                 query.FieldPut("TerminalWindows", Environment.MachineName);
-                query.FieldPut("Terminal", (string)Clock.GetSetting("TerminalName"));
+                query.FieldPut("Terminal", Clock.GetSetting("TerminalName"));
                 query.FieldPut("Descrizione", msg);
                 query.FieldPut("DeleteYN", "String");
                 query.Insert("Log", transaction);

@@ -56,8 +56,8 @@ internal sealed partial class Invoker
                 {
                     return entry;
                 }
-                Type returnType = (method as MethodInfo)?.ReturnType ?? nq;
-                bool hasResult = !(returnType == nq);
+                Type returnType = (method as MethodInfo)?.ReturnType ?? VoidType;
+                bool hasResult = !(returnType == VoidType);
                 var parameters = method.GetParameters();
                 // The delegate families cover at most nine parameters. Nine parameters plus a
                 // result gives ten type arguments, which selects Func9.
@@ -188,7 +188,7 @@ internal sealed partial class Invoker
         {
             try
             {
-                IsSupported = xl();
+                IsSupported = CanEmit();
             }
             catch
             {
@@ -226,7 +226,7 @@ internal sealed partial class Invoker
                 }
                 else
                 {
-                    returnType = nq;
+                    returnType = VoidType;
                 }
                 ParameterInfo[] parameters = method.GetParameters();
                 Type[] parameterTypes = null;
@@ -258,7 +258,7 @@ internal sealed partial class Invoker
                 var name = string.Empty;
                 if (dynamicMethod == null)
                 {
-                    dynamicMethod = new DynamicMethod(name, returnType, parameterTypes, invoker.pf(state.bqr(), true), true);
+                    dynamicMethod = new DynamicMethod(name, returnType, parameterTypes, invoker.GetDynamicMethodOwner(state.bqr(), true), true);
                 }
                 var generator = ((DynamicMethod)dynamicMethod).GetILGenerator();
                 for (var index = 0; index < parameterTypes.Length; index++)
@@ -419,16 +419,16 @@ internal sealed partial class Invoker
     /// <summary>
     /// Runs one interpreted call. It pops the arguments and then the receiver, dispatches through
     /// several paths, writes by-ref arguments and the receiver back, and pushes the result unless
-    /// the return type equals nq.
+    /// the return type is void.
     /// </summary>
     private void InvokeMethod(MethodBase method, bool isVirtual)
     {
-        // Only non-virtual calls that pass pf(method) use a stub or delegate. Virtual calls always
+        // Only non-virtual calls that pass NeedsDirectCall(method) use a stub or delegate. Virtual calls always
         // go through the remaining dispatch paths.
-        bool useDelegate = !isVirtual && this.pf(method);
+        bool useDelegate = !isVirtual && NeedsDirectCall(method);
         if (useDelegate && EmitSupport.IsSupported)
         {
-            method = DynamicMethodBuilder.CreateDynamicMethod(this, pa, method, isVirtual);
+            method = DynamicMethodBuilder.CreateDynamicMethod(this, state, method, isVirtual);
         }
         ParameterInfo[] parameters = method.GetParameters();
         int count = parameters.Length;
@@ -437,17 +437,17 @@ internal sealed partial class Invoker
         var guard = default(ReentryGuard);
         try
         {
-            this.pf(ref guard, method, isVirtual);
+            EnterCall(ref guard, method, isVirtual);
             // Arguments are popped last to first because the last argument pushed is on top. With
             // three parameters, index 2 is popped first and index 0 last.
             for (int index = count - 1; index >= 0; index--)
             {
-                StackSlot slot = boz();
+                StackSlot slot = Pop();
                 slots[index] = slot;
                 var reference = slot as ReferenceSlot;
                 if (reference != null)
                 {
-                    slot = this.pf(reference);
+                    slot = ReadReference(reference);
                 }
                 // A slot carrying its own type from bud() is converted to that type first, then
                 // converted again to the declared parameter type before it is boxed into args.
@@ -463,7 +463,7 @@ internal sealed partial class Invoker
             StackSlot instanceSlot = null;
             if (!method.IsStatic)
             {
-                instanceSlot = boz();
+                instanceSlot = Pop();
                 if (instanceSlot != null && instanceSlot.bud() != null)
                 {
                     instanceSlot = StackSlot.bbs(null, instanceSlot.bud()).lf(instanceSlot);
@@ -493,13 +493,13 @@ internal sealed partial class Invoker
                         var targetReference = instanceSlot as ReferenceSlot;
                         if (targetReference != null)
                         {
-                            target = this.pf(targetReference);
+                            target = ReadReference(targetReference);
                         }
                         instance = target.lf();
                     }
                     try
                     {
-                        if (!this.pf(method, instance, ref result, args))
+                        if (!TryInvokeInAssembly(method, instance, ref result, args))
                         {
                             // The explicit null check applies only to virtual instance calls,
                             // matching callvirt. Non-virtual paths let a null instance reach the
@@ -508,7 +508,7 @@ internal sealed partial class Invoker
                             {
                                 throw new NullReferenceException();
                             }
-                            if (!this.pf(method, instance, slots, args, isVirtual, ref result))
+                            if (!TryGetArrayAddress(method, instance, slots, args, isVirtual, ref result))
                             {
                                 var callee = method;
                                 var callTarget = instance;
@@ -521,7 +521,7 @@ internal sealed partial class Invoker
                                     callTarget = DelegateFactory.Invoke(instance, method, out invokeMethod);
                                     callee = invokeMethod;
                                 }
-                                result = pf(callee, callTarget, args, isVirtual);
+                                result = InvokeReflected(callee, callTarget, args, isVirtual);
                             }
                         }
                     }
@@ -531,7 +531,7 @@ internal sealed partial class Invoker
                         // own exception. If there is no inner exception, the wrapper itself is
                         // used.
                         Exception inner = exception.InnerException ?? exception;
-                        this.pe(inner);
+                        Rethrow(inner);
                     }
                 }
             }
@@ -545,7 +545,7 @@ internal sealed partial class Invoker
                     if (reference != null)
                     {
                         var value = args[index];
-                        this.pf(reference, StackSlot.bbs(value, null));
+                        WriteReference(reference, StackSlot.bbs(value, null));
                     }
                 }
                 if (instance != null)
@@ -554,16 +554,16 @@ internal sealed partial class Invoker
                     if (instanceReference != null)
                     {
                         // A receiver reference that is a SlotMarker is written back only when
-                        // pf(marker) allows it. Other reference receivers are always written back.
+                        // IsValueTypeReceiver(marker) allows it. Other reference receivers are always written back.
                         var writeBack = true;
                         var marker = instanceReference as SlotMarker;
                         if (marker != null)
                         {
-                            writeBack = this.pf(marker);
+                            writeBack = IsValueTypeReceiver(marker);
                         }
                         if (writeBack)
                         {
-                            this.pf(instanceReference, StackSlot.bbs(instance, method.DeclaringType));
+                            WriteReference(instanceReference, StackSlot.bbs(instance, method.DeclaringType));
                         }
                     }
                 }
@@ -572,9 +572,9 @@ internal sealed partial class Invoker
             if (methodInfo != null)
             {
                 var returnType = methodInfo.ReturnType;
-                if (returnType != nq)
+                if (returnType != VoidType)
                 {
-                    this.pf(StackSlot.bbs(result, returnType));
+                    Push(StackSlot.bbs(result, returnType));
                 }
             }
         }
@@ -582,7 +582,7 @@ internal sealed partial class Invoker
         {
             // The reentry guard taken before any argument is popped is released here on every exit
             // path, including failures while popping arguments.
-            this.pf(ref guard);
+            LeaveCall(ref guard);
         }
     }
 }

@@ -9,7 +9,7 @@ public class RuntimeTests
 {
     private static StackSlot Call(Invoker invoker, MethodBase method, bool isVirtual, params object[] arguments)
     {
-        MethodInfo push = typeof(Invoker).GetMethod("pf", BindingFlags.Instance | BindingFlags.NonPublic, null, new[] { typeof(StackSlot) }, null);
+        MethodInfo push = typeof(Invoker).GetMethod("Push", BindingFlags.Instance | BindingFlags.NonPublic, null, new[] { typeof(StackSlot) }, null);
         foreach (object argument in arguments)
         {
             push.Invoke(invoker, new object[] { StackSlot.bbs(argument, null) });
@@ -22,7 +22,7 @@ public class RuntimeTests
         {
             throw e.InnerException;
         }
-        return (StackSlot)typeof(Invoker).GetMethod("boz", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(invoker, null);
+        return (StackSlot)typeof(Invoker).GetMethod("Pop", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(invoker, null);
     }
 
     [Fact]

@@ -10,14 +10,14 @@ internal sealed partial class Invoker
     /// <summary>
     /// The return type of a call that pushes nothing.
     /// </summary>
-    private static readonly Type nq = typeof(void);
+    private static readonly Type VoidType = typeof(void);
 
-    private readonly ExecutionState pa;
+    private readonly ExecutionState state;
     private readonly Stack<StackSlot> stack = new Stack<StackSlot>();
 
     public Invoker(ExecutionState state)
     {
-        pa = state;
+        this.state = state;
     }
 
     private static partial class EmitSupport
@@ -26,7 +26,7 @@ internal sealed partial class Invoker
         /// Builds and runs a one-instruction dynamic method; it throws where IL emission is not
         /// supported.
         /// </summary>
-        private static bool xl()
+        private static bool CanEmit()
         {
             var probe = new DynamicMethod(string.Empty, typeof(bool), Type.EmptyTypes, typeof(EmitSupport), true);
             var generator = probe.GetILGenerator();
@@ -36,12 +36,12 @@ internal sealed partial class Invoker
         }
     }
 
-    private StackSlot boz()
+    private StackSlot Pop()
     {
         return stack.Pop();
     }
 
-    private void pf(StackSlot slot)
+    private void Push(StackSlot slot)
     {
         stack.Push(slot);
     }
@@ -50,7 +50,7 @@ internal sealed partial class Invoker
     /// A non-virtual call of a virtual method cannot go through reflection, which always
     /// dispatches virtually, so it needs a stub or a delegate over the function pointer.
     /// </summary>
-    private bool pf(MethodBase method)
+    private bool NeedsDirectCall(MethodBase method)
     {
         return !method.IsConstructor && method.IsVirtual && !method.IsAbstract;
     }
@@ -60,7 +60,7 @@ internal sealed partial class Invoker
     /// is none or it cannot own one (an interface, an array or an open generic type) and fallback
     /// is set, Invoker.
     /// </summary>
-    private Type pf(Type owner, bool fallback)
+    private Type GetDynamicMethodOwner(Type owner, bool fallback)
     {
         if (fallback && (owner == null || owner.IsInterface || owner.IsArray || owner.ContainsGenericParameters))
         {
@@ -69,27 +69,27 @@ internal sealed partial class Invoker
         return owner;
     }
 
-    private void pf(ref ReentryGuard guard, MethodBase method, bool isVirtual)
+    private void EnterCall(ref ReentryGuard guard, MethodBase method, bool isVirtual)
     {
         guard.entered = true;
     }
 
-    private void pf(ref ReentryGuard guard)
+    private void LeaveCall(ref ReentryGuard guard)
     {
         guard.entered = false;
     }
 
-    private StackSlot pf(ReferenceSlot reference)
+    private StackSlot ReadReference(ReferenceSlot reference)
     {
         return StackSlot.bbs(reference.Value, reference.bud());
     }
 
-    private void pf(ReferenceSlot reference, StackSlot value)
+    private void WriteReference(ReferenceSlot reference, StackSlot value)
     {
         reference.Value = value.lf();
     }
 
-    private bool pf(SlotMarker marker)
+    private bool IsValueTypeReceiver(SlotMarker marker)
     {
         return marker.bud() != null && marker.bud().IsValueType;
     }
@@ -100,7 +100,7 @@ internal sealed partial class Invoker
     /// the reflection frames.
     /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private bool pf(MethodBase method, object instance, ref object result, object[] args)
+    private bool TryInvokeInAssembly(MethodBase method, object instance, ref object result, object[] args)
     {
         if (method.DeclaringType == typeof(IntegrityKey) && method.Name == nameof(IntegrityKey.ComputeKey))
         {
@@ -119,7 +119,7 @@ internal sealed partial class Invoker
     /// The Address accessor of a multi-dimensional array returns a managed pointer, which
     /// reflection cannot return, so it gives a reference to the element instead.
     /// </summary>
-    private bool pf(MethodBase method, object instance, StackSlot[] slots, object[] args, bool isVirtual, ref object result)
+    private bool TryGetArrayAddress(MethodBase method, object instance, StackSlot[] slots, object[] args, bool isVirtual, ref object result)
     {
         Array array = instance as Array;
         if (array == null || method.Name != "Address")
@@ -134,12 +134,12 @@ internal sealed partial class Invoker
         return true;
     }
 
-    private object pf(MethodBase method, object target, object[] args, bool isVirtual)
+    private object InvokeReflected(MethodBase method, object target, object[] args, bool isVirtual)
     {
         return method.Invoke(target, args);
     }
 
-    private void pe(Exception exception)
+    private void Rethrow(Exception exception)
     {
         ExceptionDispatchInfo.Capture(exception).Throw();
     }

@@ -25,7 +25,7 @@ internal static partial class IntegrityKey
 		// zero after the XOR is recomputed on every call.
 		lock (state)
 		{
-			long key = state.zi();
+			long key = state.GetKey();
 			if (key == 0)
 			{
 				Assembly assembly = Assembly.GetExecutingAssembly();
@@ -51,8 +51,7 @@ internal static partial class IntegrityKey
 				}
 				bytes.AddRange(Encoding.Unicode.GetBytes(name.Name));
 				int typeToken = GetToken(typeof(IntegrityKey));
-				int probeToken;
-				probeToken = MetadataProbeA.zn();
+				int probeToken = MetadataProbeA.GetProbeToken();
 				// Interleaves the bytes of the two tokens: lowest, highest, then the two middle
 				// bytes. The hash depends on byte order, so this order fixes the key.
 				bytes.Add(unchecked((byte)typeToken));
@@ -63,8 +62,7 @@ internal static partial class IntegrityKey
 				bytes.Add((byte)((uint)probeToken >> 8));
 				bytes.Add((byte)((uint)typeToken >> 16));
 				bytes.Add((byte)((uint)probeToken >> 16));
-				int count;
-				count = bytes.Count;
+				int count = bytes.Count;
 				ulong hash = 0;
 				int i = 0;
 				// Mixes in one byte at a time and zeroes each list entry after use. The ulong
@@ -80,8 +78,8 @@ internal static partial class IntegrityKey
 				hash ^= hash >> 22;
 				hash += hash << 30;
 				key = unchecked((long)hash);
-				key = key ^ unchecked((long)7947961794793249457);
-				state.zi(key);
+				key = key ^ 7947961794793249457;
+				state.SetKey(key);
 			}
 			return key;
 		}
@@ -128,12 +126,12 @@ internal static partial class IntegrityKey
 	}
 	private sealed partial class KeyState
 	{
-		private int zg;
-		private int zh;
+		private int low;
+		private int high;
 
 		internal KeyState()
 		{
-			zi(0L);
+			SetKey(0L);
 		}
 	}
 	private sealed class TokenCalculator
@@ -145,7 +143,7 @@ internal static partial class IntegrityKey
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static int ComputeToken()
 		{
-			return bw.zk(GetToken(typeof(TokenCalculator)), bw.zm(bw.zl(GetToken(typeof(MetadataProbeE)), GetToken(typeof(MetadataProbeA))), bw.zm(GetToken(typeof(MetadataProbeC)) ^ 1687257448, MetadataProbeE.zr())));
+			return TokenMath.Xor(GetToken(typeof(TokenCalculator)), TokenMath.Multiply(TokenMath.Add(GetToken(typeof(MetadataProbeE)), GetToken(typeof(MetadataProbeA))), TokenMath.Multiply(GetToken(typeof(MetadataProbeC)) ^ 1687257448, MetadataProbeE.CombineTokens())));
 		}
 	}
 	private sealed partial class MetadataProbeA

@@ -3,23 +3,23 @@ internal static partial class IntegrityKey
 	private sealed partial class KeyState
 	{
 		/// <summary>
-		/// The key, kept as its low (zg) and high (zh) halves.
+		/// The key, kept as its low and high halves.
 		/// </summary>
-		internal long zi()
+		internal long GetKey()
 		{
-			return ((long)zh << 32) | (uint)zg;
+			return ((long)high << 32) | (uint)low;
 		}
 
-		internal void zi(long value)
+		internal void SetKey(long value)
 		{
-			zg = unchecked((int)value);
-			zh = (int)(value >> 32);
+			low = unchecked((int)value);
+			high = (int)(value >> 32);
 		}
 	}
 
 	private sealed partial class MetadataProbeA
 	{
-		internal static int zn()
+		internal static int GetProbeToken()
 		{
 			return TokenCalculator.ComputeToken();
 		}
@@ -27,7 +27,7 @@ internal static partial class IntegrityKey
 
 	private sealed partial class MetadataProbeE
 	{
-		internal static int zr()
+		internal static int CombineTokens()
 		{
 			return GetToken(typeof(MetadataProbeB)) ^ GetToken(typeof(MetadataProbeD));
 		}
@@ -36,19 +36,19 @@ internal static partial class IntegrityKey
 	/// <summary>
 	/// Combines metadata tokens; all arithmetic wraps.
 	/// </summary>
-	private static class bw
+	private static class TokenMath
 	{
-		internal static int zk(int left, int right)
+		internal static int Xor(int left, int right)
 		{
 			return left ^ right;
 		}
 
-		internal static int zl(int left, int right)
+		internal static int Add(int left, int right)
 		{
 			return unchecked(left + right);
 		}
 
-		internal static int zm(int left, int right)
+		internal static int Multiply(int left, int right)
 		{
 			return unchecked(left * right);
 		}

@@ -3,7 +3,7 @@ internal static class ArrayComparer
 	/// <summary>
 	/// True when both index vectors are null, or have the same length and the same entries.
 	/// </summary>
-	public static bool aee(int[] left, int[] right)
+	public static bool AreEqual(int[] left, int[] right)
 	{
 		if (left == right)
 		{

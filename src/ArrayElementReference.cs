@@ -54,21 +54,21 @@ internal sealed class ArrayElementReference : ReferenceValue
 		ArrayElementReference result = new ArrayElementReference();
 		result.SetArray(GetArray());
 		result.SetIndices(GetIndices());
-		result.bhi(bhi());
-		result.bbs(bud());
+		result.SetFlags(GetFlags());
+		result.SetSlotType(GetSlotType());
 		return result;
 	}
 	public override StackSlot CopyFrom(StackSlot source)
 	{
-		// bbs is set from source before the kind check, so it has already changed when the
+		// The slot type is set from source before the kind check, so it has already changed when the
 		// exception is thrown.
-		this.bbs(source.bud());
-		if (source.bbs() == 13)
+		this.SetSlotType(source.GetSlotType());
+		if (source.GetKind() == 13)
 		{
 			ArrayElementReference other = (ArrayElementReference)source;
 			SetArray(other.GetArray());
 			SetIndices(other.GetIndices());
-			bhi(other.bhi());
+			SetFlags(other.GetFlags());
 		}
 		else
 		{
@@ -83,6 +83,6 @@ internal sealed class ArrayElementReference : ReferenceValue
 	public override bool IsSameAs(ReferenceValue value)
 	{
 		ArrayElementReference other = (ArrayElementReference)value;
-		return GetArray() == other.GetArray() && ArrayComparer.aee(GetIndices(), other.GetIndices());
+		return GetArray() == other.GetArray() && ArrayComparer.AreEqual(GetIndices(), other.GetIndices());
 	}
 }

@@ -12,7 +12,7 @@ internal sealed class ExecutionState
 		this.declaringType = declaringType;
 	}
 
-	public Type bqr()
+	public Type GetDeclaringType()
 	{
 		return declaringType;
 	}
@@ -27,7 +27,7 @@ internal struct MethodFlags
 		this.value = value;
 	}
 
-	public byte bub()
+	public byte GetValue()
 	{
 		return value;
 	}

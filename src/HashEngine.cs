@@ -9,25 +9,25 @@ internal sealed class HashEngine
 {
 	private readonly HMACSHA1 hmac = new HMACSHA1();
 
-	public int aan()
+	public int GetHashSize()
 	{
 		return hmac.HashSize / 8;
 	}
 
-	public void aan(byte[] key)
+	public void SetKey(byte[] key)
 	{
 		hmac.Key = key;
 	}
 
-	public void aan(byte[] data, int offset, int count)
+	public void Update(byte[] data, int offset, int count)
 	{
 		hmac.TransformBlock(data, offset, count, null, 0);
 	}
 
-	public void aan(byte[] output, int offset)
+	public void Finish(byte[] output, int offset)
 	{
 		hmac.TransformFinalBlock(new byte[0], 0, 0);
-		Buffer.BlockCopy(hmac.Hash, 0, output, offset, aan());
+		Buffer.BlockCopy(hmac.Hash, 0, output, offset, GetHashSize());
 		hmac.Initialize();
 	}
 }

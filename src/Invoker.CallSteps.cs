@@ -81,17 +81,17 @@ internal sealed partial class Invoker
 
     private StackSlot ReadReference(ReferenceSlot reference)
     {
-        return StackSlot.bbs(reference.Value, reference.bud());
+        return StackSlot.Create(reference.Value, reference.GetSlotType());
     }
 
     private void WriteReference(ReferenceSlot reference, StackSlot value)
     {
-        reference.Value = value.lf();
+        reference.Value = value.GetValue();
     }
 
     private bool IsValueTypeReceiver(SlotMarker marker)
     {
-        return marker.bud() != null && marker.bud().IsValueType;
+        return marker.GetSlotType() != null && marker.GetSlotType().IsValueType;
     }
 
     /// <summary>
@@ -129,7 +129,7 @@ internal sealed partial class Invoker
         var reference = new ArrayElementReference();
         reference.SetArray(array);
         reference.SetIndices(Array.ConvertAll(args, index => Convert.ToInt32(index)));
-        reference.bbs(array.GetType().GetElementType());
+        reference.SetSlotType(array.GetType().GetElementType());
         result = reference;
         return true;
     }

@@ -16,7 +16,7 @@ internal sealed partial class Invoker
 
         public InvocationKey(MethodFlags flags, BindingCallback callback)
         {
-            KeyCode = flags.bub();
+            KeyCode = flags.GetValue();
             Callback = callback;
         }
     }
@@ -258,7 +258,7 @@ internal sealed partial class Invoker
                 var name = string.Empty;
                 if (dynamicMethod == null)
                 {
-                    dynamicMethod = new DynamicMethod(name, returnType, parameterTypes, invoker.GetDynamicMethodOwner(state.bqr(), true), true);
+                    dynamicMethod = new DynamicMethod(name, returnType, parameterTypes, invoker.GetDynamicMethodOwner(state.GetDeclaringType(), true), true);
                 }
                 var generator = ((DynamicMethod)dynamicMethod).GetILGenerator();
                 for (var index = 0; index < parameterTypes.Length; index++)
@@ -449,14 +449,14 @@ internal sealed partial class Invoker
                 {
                     slot = ReadReference(reference);
                 }
-                // A slot carrying its own type from bud() is converted to that type first, then
+                // A slot carrying its own type from GetSlotType() is converted to that type first, then
                 // converted again to the declared parameter type before it is boxed into args.
-                if (slot.bud() != null)
+                if (slot.GetSlotType() != null)
                 {
-                    slot = StackSlot.bbs(null, slot.bud()).lf(slot);
+                    slot = StackSlot.Create(null, slot.GetSlotType()).Assign(slot);
                 }
-                var converted = StackSlot.bbs(null, parameters[index].ParameterType).lf(slot);
-                args[index] = converted.lf();
+                var converted = StackSlot.Create(null, parameters[index].ParameterType).Assign(slot);
+                args[index] = converted.GetValue();
             }
             // The receiver sits below the arguments, so it can only be popped after every
             // argument.
@@ -464,9 +464,9 @@ internal sealed partial class Invoker
             if (!method.IsStatic)
             {
                 instanceSlot = Pop();
-                if (instanceSlot != null && instanceSlot.bud() != null)
+                if (instanceSlot != null && instanceSlot.GetSlotType() != null)
                 {
-                    instanceSlot = StackSlot.bbs(null, instanceSlot.bud()).lf(instanceSlot);
+                    instanceSlot = StackSlot.Create(null, instanceSlot.GetSlotType()).Assign(instanceSlot);
                 }
             }
             object result = null;
@@ -495,7 +495,7 @@ internal sealed partial class Invoker
                         {
                             target = ReadReference(targetReference);
                         }
-                        instance = target.lf();
+                        instance = target.GetValue();
                     }
                     try
                     {
@@ -545,7 +545,7 @@ internal sealed partial class Invoker
                     if (reference != null)
                     {
                         var value = args[index];
-                        WriteReference(reference, StackSlot.bbs(value, null));
+                        WriteReference(reference, StackSlot.Create(value, null));
                     }
                 }
                 if (instance != null)
@@ -563,7 +563,7 @@ internal sealed partial class Invoker
                         }
                         if (writeBack)
                         {
-                            WriteReference(instanceReference, StackSlot.bbs(instance, method.DeclaringType));
+                            WriteReference(instanceReference, StackSlot.Create(instance, method.DeclaringType));
                         }
                     }
                 }
@@ -574,7 +574,7 @@ internal sealed partial class Invoker
                 var returnType = methodInfo.ReturnType;
                 if (returnType != VoidType)
                 {
-                    Push(StackSlot.bbs(result, returnType));
+                    Push(StackSlot.Create(result, returnType));
                 }
             }
         }

@@ -32,7 +32,7 @@ internal sealed class PasswordDeriver : DeriveBytes
 		password = (byte[])passwordBytes.Clone();
 		salt = (byte[])saltBytes.Clone();
 		iterations = iterationCount;
-		block = new byte[hash.aan()];
+		block = new byte[hash.GetHashSize()];
 	}
 	private void ComputeBlock(
 	byte[] saltBytes,
@@ -43,15 +43,15 @@ internal sealed class PasswordDeriver : DeriveBytes
 	{
 		if (saltBytes != null)
 		{
-			hash.aan(saltBytes, 0, saltBytes.Length);
+			hash.Update(saltBytes, 0, saltBytes.Length);
 		}
-		hash.aan(counter, 0, counter.Length);
-		hash.aan(block, 0);
+		hash.Update(counter, 0, counter.Length);
+		hash.Finish(block, 0);
 		Buffer.BlockCopy(block, 0, output, offset, block.Length);
 		for (int i = 1; i < iterationCount; i++)
 		{
-			hash.aan(block, 0, block.Length);
-			hash.aan(block, 0);
+			hash.Update(block, 0, block.Length);
+			hash.Finish(block, 0);
 			for (int j = 0; j < block.Length; j++)
 			{
 				output[offset + j] ^= block[j];
@@ -61,7 +61,7 @@ internal sealed class PasswordDeriver : DeriveBytes
 	public override byte[] GetBytes(int count)
 	{
 		byte[] result;
-		int blockSize = hash.aan();
+		int blockSize = hash.GetHashSize();
 		int offset, blockIndex, j;
 		// Rounds up to whole blocks. With a block size of 20, count 50 gives 3 blocks (60 bytes),
 		// trimmed to 50.
@@ -69,7 +69,7 @@ internal sealed class PasswordDeriver : DeriveBytes
 		byte[] counter = new byte[4];
 		result = new byte[blockCount * blockSize];
 		offset = 0;
-		hash.aan(password);
+		hash.SetKey(password);
 		for (blockIndex = 1; blockIndex <= blockCount; blockIndex++)
 		{
 			// A big-endian 32-bit counter, incremented before each block, so the first block uses

@@ -24,12 +24,12 @@ internal abstract class ReferenceValue : ReferenceSlot
 
 	protected ReferenceValue(int kind) : base(kind) { }
 
-	public int bhi()
+	public int GetFlags()
 	{
 		return flags;
 	}
 
-	public void bhi(int value)
+	public void SetFlags(int value)
 	{
 		flags = value;
 	}

@@ -41,7 +41,7 @@ internal sealed class SecureText : ISecureBuffer, IDisposable
         }
         finally
         {
-            SecurityHelper.bdn(ref character);
+            SecurityHelper.Wipe(ref character);
             if (pointer != IntPtr.Zero)
             {
                 Marshal.ZeroFreeGlobalAllocUnicode(pointer);

@@ -14,17 +14,17 @@ internal abstract class StackSlot
 		this.kind = kind;
 	}
 
-	public int bbs()
+	public int GetKind()
 	{
 		return kind;
 	}
 
-	public Type bud()
+	public Type GetSlotType()
 	{
 		return type;
 	}
 
-	public void bbs(Type value)
+	public void SetSlotType(Type value)
 	{
 		type = value;
 	}
@@ -35,7 +35,7 @@ internal abstract class StackSlot
 
 	public abstract StackSlot CopyFrom(StackSlot source);
 
-	public object lf()
+	public object GetValue()
 	{
 		return Value;
 	}
@@ -44,10 +44,10 @@ internal abstract class StackSlot
 	/// Takes the value of source, converted to this slot's type where it is a primitive or enum
 	/// of another type, and returns this slot.
 	/// </summary>
-	public StackSlot lf(StackSlot source)
+	public StackSlot Assign(StackSlot source)
 	{
-		object value = source.lf();
-		Type target = bud();
+		object value = source.GetValue();
+		Type target = GetSlotType();
 		if (value != null && target != null && !target.IsInstanceOfType(value) && value is IConvertible)
 		{
 			if (target.IsEnum)
@@ -67,13 +67,13 @@ internal abstract class StackSlot
 	/// A slot holding value as type. A value that is itself a slot, such as a reference that a
 	/// call returned, is pushed as it is.
 	/// </summary>
-	public static StackSlot bbs(object value, Type type)
+	public static StackSlot Create(object value, Type type)
 	{
 		StackSlot slot = value as StackSlot;
 		if (slot == null)
 		{
 			slot = new BoxedSlot();
-			slot.bbs(type);
+			slot.SetSlotType(type);
 			slot.Value = value;
 		}
 		return slot;
@@ -87,13 +87,13 @@ internal abstract class StackSlot
 
 		public override StackSlot Clone()
 		{
-			return bbs(Value, bud());
+			return Create(Value, GetSlotType());
 		}
 
 		public override StackSlot CopyFrom(StackSlot source)
 		{
-			bbs(source.bud());
-			Value = source.lf();
+			SetSlotType(source.GetSlotType());
+			Value = source.GetValue();
 			return this;
 		}
 	}

@@ -1,22 +1,22 @@
 using System.IO;
 
 /// <summary>
-/// A stream whose Seek and SetLength hand on to Seek2 and SetLength2, with the origin as a number
+/// A stream whose Seek and SetLength hand on to SeekCore and SetLengthCore, with the origin as a number
 /// (0 begin, 1 current, 2 end).
 /// </summary>
 internal abstract class Writer : Stream
 {
 	public override long Seek(long offset, SeekOrigin origin)
 	{
-		return Seek2(offset, (int)origin);
+		return SeekCore(offset, (int)origin);
 	}
 
 	public override void SetLength(long value)
 	{
-		SetLength2(value);
+		SetLengthCore(value);
 	}
 
-	public abstract long Seek2(long offset, int origin);
+	public abstract long SeekCore(long offset, int origin);
 
-	public abstract void SetLength2(long length);
+	public abstract void SetLengthCore(long length);
 }

@@ -90,7 +90,7 @@ internal sealed class XorStream : Writer
 		}
 		return read;
 	}
-	public override long Seek2(long offset, int origin)
+	public override long SeekCore(long offset, int origin)
 	{
 		SeekOrigin seekOrigin;
 		switch (origin)
@@ -109,7 +109,7 @@ internal sealed class XorStream : Writer
 		}
 		return GetBaseStream().Seek(offset, seekOrigin);
 	}
-	public override void SetLength2(long length)
+	public override void SetLengthCore(long length)
 	{
 		GetBaseStream().SetLength(length);
 	}

@@ -447,9 +447,9 @@ internal sealed class DatabaseUpgrader
 	{
 		bool result = false;
 
-		string text = ResourceStrings.bet(120000409);
-		Shared.MyQuery sourceQuery = source.AddQuery(string.Format(text, tableName), new List<QueryParameter>(), true);
-		Shared.MyQuery targetQuery = target.AddQuery(string.Format(text, tableName), new List<QueryParameter>(), true, transaction);
+		string selectFormat = ResourceStrings.bet(120000409);
+		Shared.MyQuery sourceQuery = source.AddQuery(string.Format(selectFormat, tableName), new List<QueryParameter>(), true);
+		Shared.MyQuery targetQuery = target.AddQuery(string.Format(selectFormat, tableName), new List<QueryParameter>(), true, transaction);
 
 		// For example, 12 source fields against 12 target fields passes. 12 against 14 passes only
 		// for the five table names listed below.

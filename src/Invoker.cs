@@ -35,7 +35,7 @@ internal sealed partial class Invoker
         private static readonly Dictionary<MethodBase, KeyValuePair<Type, MethodInfo>> cache = new Dictionary<MethodBase, KeyValuePair<Type, MethodInfo>>();
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static object Invoke(object target, MethodBase method, out MethodInfo invokeMethod)
+        public static object CreateDelegate(object target, MethodBase method, out MethodInfo invokeMethod)
         {
             var entry = ResolveDelegate(method);
             // Delegate constructors take an object target and an IntPtr function pointer, so the
@@ -518,7 +518,7 @@ internal sealed partial class Invoker
                                 if (useDelegate && !EmitSupport.IsSupported)
                                 {
                                     MethodInfo invokeMethod;
-                                    callTarget = DelegateFactory.Invoke(instance, method, out invokeMethod);
+                                    callTarget = DelegateFactory.CreateDelegate(instance, method, out invokeMethod);
                                     callee = invokeMethod;
                                 }
                                 result = InvokeReflected(callee, callTarget, args, isVirtual);

@@ -200,9 +200,9 @@ namespace Shared
                 {
                     command.Parameters.Add(new OleDbParameter(item.Name, item.Value));
                 }
-                foreach (QueryParameter item2 in userFilterParameters)
+                foreach (QueryParameter item in userFilterParameters)
                 {
-                    command.Parameters.Add(new OleDbParameter(item2.Name, item2.Value));
+                    command.Parameters.Add(new OleDbParameter(item.Name, item.Value));
                 }
                 OleReader = command.ExecuteReader();
                 db.OpenedQuery.Add(this);
@@ -729,7 +729,7 @@ namespace Shared
             string text = string.Empty;
             try
             {
-                string text2 = WhereCommand.Replace('`', db.Separator[db.DATABASE]);
+                string whereText = WhereCommand.Replace('`', db.Separator[db.DATABASE]);
                 text = $"UPDATE `{Table}` SET ";
                 for (int i = 0; i < FieldCount; i++)
                 {
@@ -742,7 +742,7 @@ namespace Shared
                         text = text + db.Separator[db.DATABASE] + fieldNames[i] + db.Separator[db.DATABASE] + " = null,";
                     }
                 }
-                text = text.Substring(0, text.Length - 1) + "  " + text2;
+                text = text.Substring(0, text.Length - 1) + "  " + whereText;
                 OleDbCommand oleDbCommand = new OleDbCommand(text, db.Connection)
                 {
                     Transaction = transaction.GetTransaction()

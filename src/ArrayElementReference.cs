@@ -60,8 +60,8 @@ internal sealed class ArrayElementReference : ReferenceValue
 	}
 	public override StackSlot CopyFrom(StackSlot source)
 	{
-		// The slot type is set from source before the kind check, so it has already changed when the
-		// exception is thrown.
+		// The slot type is set from source before the kind check, so it has already changed when
+		// the exception is thrown.
 		this.SetSlotType(source.GetSlotType());
 		if (source.GetKind() == 13)
 		{

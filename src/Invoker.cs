@@ -423,8 +423,8 @@ internal sealed partial class Invoker
     /// </summary>
     private void InvokeMethod(MethodBase method, bool isVirtual)
     {
-        // Only non-virtual calls that pass NeedsDirectCall(method) use a stub or delegate. Virtual calls always
-        // go through the remaining dispatch paths.
+        // Only non-virtual calls that pass NeedsDirectCall(method) use a stub or delegate. Virtual
+        // calls always go through the remaining dispatch paths.
         bool useDelegate = !isVirtual && NeedsDirectCall(method);
         if (useDelegate && EmitSupport.IsSupported)
         {
@@ -449,8 +449,8 @@ internal sealed partial class Invoker
                 {
                     slot = ReadReference(reference);
                 }
-                // A slot carrying its own type from GetSlotType() is converted to that type first, then
-                // converted again to the declared parameter type before it is boxed into args.
+                // A slot carrying its own type is converted to that type first, then converted again
+                // to the declared parameter type before it is boxed into args.
                 if (slot.GetSlotType() != null)
                 {
                     slot = StackSlot.Create(null, slot.GetSlotType()).Assign(slot);
@@ -554,7 +554,8 @@ internal sealed partial class Invoker
                     if (instanceReference != null)
                     {
                         // A receiver reference that is a SlotMarker is written back only when
-                        // IsValueTypeReceiver(marker) allows it. Other reference receivers are always written back.
+                        // IsValueTypeReceiver(marker) allows it. Other reference receivers are always
+                        // written back.
                         var writeBack = true;
                         var marker = instanceReference as SlotMarker;
                         if (marker != null)

@@ -174,8 +174,8 @@ public sealed class MarkupDocument
 		return null;
 	}
 	/// <summary>
-	/// A name match is enough when the pattern has no GetValue() value. Otherwise the values must be
-	/// equal as strings. The first match wins, and the result is null if none matches.
+	/// A name match is enough when the pattern has no value. Otherwise the values must be equal as
+	/// strings. The first match wins, and the result is null if none matches.
 	/// </summary>
 	public MarkupNode FindMatchingNode(List<MarkupNode> nodes, MarkupNode pattern)
 	{
@@ -203,7 +203,8 @@ public sealed class MarkupDocument
 		return result;
 	}
 	/// <summary>
-	/// Does not recurse. Matches on GetAttributeValue() equality or on the name containing text as a substring.
+	/// Does not recurse. Matches on GetAttributeValue() equality or on the name containing text as a
+	/// substring.
 	/// </summary>
 	public MarkupNode FindNodeContaining(List<MarkupNode> nodes, string text)
 	{
@@ -219,6 +220,14 @@ public sealed class MarkupDocument
 	public string GetHeader()
 	{
 		return header;
+	}
+	/// <summary>
+	/// The header as it is written: the charset read from the file gives way to the one the
+	/// document writes, and a header without a charset is written as it is.
+	/// </summary>
+	private string HeaderToWrite()
+	{
+		return GetCharset() == string.Empty ? header : header.Replace(GetCharset(), ResourceStrings.bet(120006430));
 	}
 	public List<MarkupNode> GetRootNodes()
 	{
@@ -269,7 +278,7 @@ public sealed class MarkupDocument
 				{
 					if (header != null)
 					{
-						headerText = GetCharset() == string.Empty ? header : header.Replace(GetCharset(), ResourceStrings.bet(120006430));
+						headerText = HeaderToWrite();
 						text = text + headerText;
 					}
 					tag = string.Format(rootFormat, node.GetName(), rootName);
@@ -308,9 +317,9 @@ public sealed class MarkupDocument
 			else
 			{
 				line = string.Format(indentFormat, depth == 0 ? string.Empty : padding.PadLeft(depth * 2, ' '));
-				// There are three leaf shapes. With both GetAttributeName() and GetAttributeValue(), one formatted element is
-				// written. With GetAttributeName() alone, only the indent and newline are written. Otherwise
-				// the output is open tag, escaped value, close tag.
+				// There are three leaf shapes. With both an attribute name and value, one formatted
+				// element is written. With the name alone, only the indent and newline are written.
+				// Otherwise the output is open tag, escaped value, close tag.
 				if (node.GetAttributeName() != null && node.GetAttributeValue() != null)
 				{
 					if (node.GetPrefix() != null)
@@ -422,7 +431,7 @@ public sealed class MarkupDocument
 				{
 					if (header != null)
 					{
-						headerText = GetCharset() == string.Empty ? header : header.Replace(GetCharset(), ResourceStrings.bet(120006430));
+						headerText = HeaderToWrite();
 						file.WriteText(headerText, 0, headerText.Length);
 					}
 					tag = string.Format(rootFormat, node.GetName(), rootName);
@@ -434,7 +443,7 @@ public sealed class MarkupDocument
 					// ahead of the first top-level container.
 					if (depth == 0 && rootName == null && !headerWritten && header != null)
 					{
-						fallbackHeaderText = GetCharset() == string.Empty ? header : header.Replace(GetCharset(), ResourceStrings.bet(120006430));
+						fallbackHeaderText = HeaderToWrite();
 						file.WriteText(fallbackHeaderText, 0, fallbackHeaderText.Length);
 						headerWritten = true;
 					}
